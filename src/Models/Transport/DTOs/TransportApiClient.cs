@@ -1,0 +1,112 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
+using Resto.Front.Api;
+using Resto.Front.Plugin.TalsaVan.Models.Transport.DTOs.Requests;
+using Resto.Front.Plugin.TalsaVan.Models.Transport.DTOs.Responses;
+using Resto.Front.Plugin.TalsaVan.Properties;
+
+namespace Resto.Front.Plugin.TalsaVan.Models.Transport.DTOs
+{
+    /// <summary>
+    /// Gets a bearer token on construction and renews it when a request returns 401.
+    /// </summary>
+    public class TransportApiClient
+    {
+        public static readonly string ApiKey = Settings.Default.transportApiKey;
+        public static readonly Guid OrganizationId = Settings.Default.transportOrganisationId;
+
+        private string _token;
+        private readonly HttpClient webClient;
+
+        public TransportApiClient()
+        {
+            webClient = new HttpClient
+            {
+                BaseAddress = new Uri(@"https://api-ru.iiko.services")
+            };
+            // Blocks until the token request finishes and throws if it does not return OK.
+            GetToken();
+        }
+
+        private async Task<KeyValuePair<System.Net.HttpStatusCode, string>> Request<T>(string url, T requestObject)
+        {
+            var requestObjectString = JsonConvert.SerializeObject(requestObject, Formatting.Indented);
+            var content = new StringContent(requestObjectString, System.Text.Encoding.UTF8, "application/json");
+
+            // The token request itself is sent without adding the bearer header.
+            if (!url.Contains("access_token"))
+                webClient.DefaultRequestHeaders.Authorization =
+                    new AuthenticationHeaderValue("Bearer", _token);
+
+            var response = await webClient.PostAsync(url, content);
+
+            if (!url.Contains("access_token"))
+                PluginContext.Log.Info(requestObjectString ?? "");
+
+            var responseString = await response.Content.ReadAsStringAsync();
+
+            // Every status other than 401 goes back to the caller with the raw body.
+            if (response.StatusCode != System.Net.HttpStatusCode.Unauthorized)
+                return new KeyValuePair<System.Net.HttpStatusCode, string>(response.StatusCode, responseString);
+
+            // A rejected API login throws instead of requesting another token, avoiding endless
+            // retries.
+            if (responseString.Contains($"Login {ApiKey} is not authorized."))
+                throw new Exception($"Login {ApiKey} is not authorized.");
+
+            // After a new token the same request is sent again; each further 401 repeats this.
+            GetToken();
+
+            return await Request(url, requestObject);
+        }
+
+        private void GetToken()
+        {
+            // Cleared first so the token request never carries an old token.
+            _token = string.Empty;
+
+            var requestAccessToken = new AccessTokenRequest(ApiKey);
+            var response = Request("/api/1/access_token", requestAccessToken).Result;
+
+            if (response.Key != System.Net.HttpStatusCode.OK)
+                throw new Exception("An error occurred while trying to get a _token.");
+
+            _token = JsonConvert.DeserializeObject<AccessToken>(response.Value).Token;
+        }
+
+        /// <summary>
+        /// Returns null and logs the body when the status is not OK.
+        /// </summary>
+        public StatusResponse CheckOrdersStatus(Guid correlationId)
+        {
+            var requestOrderStatus = new OrderStatusRequest(OrganizationId, correlationId);
+            var response = Request("/api/1/commands/status", requestOrderStatus).Result;
+
+            if (response.Key == System.Net.HttpStatusCode.OK)
+                return JsonConvert.DeserializeObject<StatusResponse>(response.Value);
+
+            PluginContext.Log.Warn(response.Value);
+            return null;
+        }
+
+        /// <summary>
+        /// Returns null and logs the body when the status is not OK.
+        /// </summary>
+        public Response CloseDeliveryOrderByID(Guid orderId)
+        {
+            var requestOrderStatus = new CloseOrderRequest(OrganizationId, orderId);
+            var response = Request("/api/1/deliveries/close", requestOrderStatus).Result;
+
+            if (response.Key == System.Net.HttpStatusCode.OK)
+                return JsonConvert.DeserializeObject<Response>(response.Value);
+
+            PluginContext.Log.Warn(response.Value);
+            return null;
+        }
+    }
+}
