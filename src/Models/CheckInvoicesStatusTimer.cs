@@ -12,9 +12,7 @@ using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Brd;
 using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.Data.Organization;
-using Resto.Front.Api.Extensions;
 using Resto.Front.Api.Editors;
-using Resto.Front.Api.Editors.Stubs;
 using Resto.Front.Plugin.TalsaVan.Properties;
 using Resto.Front.Api.Data.Payments;
 using Resto.Front.Api.Data.Security;
@@ -376,7 +374,7 @@ namespace Resto.Front.Plugin.TalsaVan.Models
                                 // _transportApiClient is created in StartTimer only when
                                 // closeDeliveryOrder is set, and this branch requires the same
                                 // setting.
-                                Response resp = _transportApiClient.CloseDeliveryOrderByID((order as IDeliveryOrder).DeliveryId);
+                                Transport.DTOs.Responses.Response resp = _transportApiClient.CloseDeliveryOrderByID((order as IDeliveryOrder).DeliveryId);
                                 
                                 // A null response means no close operation started, so there is no
                                 // status to poll.

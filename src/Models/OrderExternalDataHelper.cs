@@ -9,7 +9,6 @@ using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Security;
 using Resto.Front.Api.Exceptions;
-using Resto.Front.Api.Extensions;
 using Resto.Front.Plugin.TalsaVan.Properties;
 
 namespace Resto.Front.Plugin.TalsaVan.Models

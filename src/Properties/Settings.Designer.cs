@@ -27,6 +27,18 @@ namespace Resto.Front.Plugin.TalsaVan.Properties {
         
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("1")]
+        public string TALSAVAN_VERSION {
+            get {
+                return ((string)(this["TALSAVAN_VERSION"]));
+            }
+            set {
+                this["TALSAVAN_VERSION"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("admin")]
         public string TALSAVAN_LK_USER {
             get {

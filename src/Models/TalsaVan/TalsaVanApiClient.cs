@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Resto.Front.Api;
 using Resto.Front.Api.Data.Orders;
-using Resto.Front.Plugin.TalsaVan.Resto.Front.Plugin.TalsaVan.Models.TalsaVan;
 using Resto.Front.Plugin.TalsaVan.Models.TalsaVan.DTOs;
 using System.Net.Http;
 using Newtonsoft.Json;
@@ -360,7 +359,7 @@ namespace Resto.Front.Plugin.TalsaVan.Models.TalsaVan
             {
 
                 var result =
-                    await _TalsaVanService.GetInvoiceStatusAsync(invoiceId);
+                    await _TalsaVanService.CheckStatusInvoiceAsync(invoiceId);
 
                 if (result.Type == JTokenType.Object && ((JObject)result).ContainsKey("id"))
                 {

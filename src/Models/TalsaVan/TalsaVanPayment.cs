@@ -6,7 +6,7 @@ using System.Net;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 
-namespace Resto.Front.Plugin.TalsaVan.Resto.Front.Plugin.TalsaVan.Models.TalsaVan
+namespace Resto.Front.Plugin.TalsaVan.Models.TalsaVan
 {
     /// <summary>
     /// Builds a provider fiscal cart and payment form. Prices are scaled and corrected so that the

@@ -1,4 +1,4 @@
-namespace Resto.Front.Plugin.TalsaVan.Resto.Front.Plugin.TalsaVan.Models.TalsaVan.DTOs
+namespace Resto.Front.Plugin.TalsaVan.Models.TalsaVan.DTOs
 {
     /// <summary>
     /// Plain holder for the fields of a QR-code creation request; it carries no serialization
