@@ -135,6 +135,18 @@ namespace Resto.Front.Plugin.TalsaVan.Properties {
         
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://api-ru.iiko.services")]
+        public string transportApiUrl {
+            get {
+                return ((string)(this["transportApiUrl"]));
+            }
+            set {
+                this["transportApiUrl"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("00000000-0000-0000-0000-000000000000")]
         public global::System.Guid transportOrganisationId {
             get {

@@ -27,7 +27,7 @@ namespace Resto.Front.Plugin.TalsaVan.Models.Transport.DTOs
         {
             webClient = new HttpClient
             {
-                BaseAddress = new Uri(@"https://api-ru.iiko.services")
+                BaseAddress = new Uri(Settings.Default.transportApiUrl)
             };
             // Blocks until the token request finishes and throws if it does not return OK.
             GetToken();
