@@ -357,6 +357,12 @@ namespace Resto.Front.Plugin.TalsaVan.Models
                                 }
                                 catch (Exception ex1)
                                 {
+                                    // A refused payment (personal shift not open) goes to its own
+                                    // handler below.
+                                    if (ex1 is Resto.Front.Api.Exceptions.PaymentActionFailedException)
+                                    {
+                                        throw;
+                                    }
                                     // Rethrown so the outer catch can detect the conflict and
                                     // retry the invoice.
                                     if (ex1.Message.Contains("One or more objects used in edit session are already in use"))

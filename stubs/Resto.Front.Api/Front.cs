@@ -35,7 +35,7 @@ namespace Resto.Front.Api
         public static void Shutdown(string reason)
         {
             Log.Warn("Plugin asked to shut down: " + (reason ?? "no reason given"));
-            Front.ShutdownRequests.Add(reason);
+            Front.AddShutdownRequest(reason);
         }
     }
 
@@ -76,10 +76,25 @@ namespace Resto.Front.Api
         /// <summary>The order open on the cashier's screen, or null.</summary>
         public Guid? OrderOnScreen { get; set; }
 
-        public List<(string Kind, string Text)> Messages { get; } = new List<(string, string)>();
-        public List<(string Level, string Text)> LogLines { get; } = new List<(string, string)>();
-        public List<string> Popups { get; } = new List<string>();
-        public List<string> ShutdownRequests { get; } = new List<string>();
+        private readonly List<(string Kind, string Text)> _messages = new List<(string, string)>();
+        private readonly List<(string Level, string Text)> _logLines = new List<(string, string)>();
+        private readonly List<string> _popups = new List<string>();
+        private readonly List<string> _shutdownRequests = new List<string>();
+
+        public IReadOnlyList<(string Kind, string Text)> Messages => Snapshot(_messages);
+        public IReadOnlyList<(string Level, string Text)> LogLines => Snapshot(_logLines);
+        public IReadOnlyList<string> Popups => Snapshot(_popups);
+        public IReadOnlyList<string> ShutdownRequests => Snapshot(_shutdownRequests);
+
+        private IReadOnlyList<T> Snapshot<T>(List<T> list)
+        {
+            lock (_sync) return list.ToList();
+        }
+
+        internal void AddShutdownRequest(string reason)
+        {
+            lock (_sync) _shutdownRequests.Add(reason);
+        }
 
         public IReadOnlyList<IPaymentProcessor> PaymentSystems
         {
@@ -230,7 +245,7 @@ namespace Resto.Front.Api
 
         private void AddMessage(string kind, string message, string source)
         {
-            lock (_sync) Messages.Add((kind, message));
+            lock (_sync) _messages.Add((kind, message));
             Console.WriteLine($"[{kind} message from {source}] {message}");
         }
 
@@ -434,13 +449,13 @@ namespace Resto.Front.Api
 
         private void AddLogLine(string level, string message)
         {
-            lock (_sync) LogLines.Add((level, message));
+            lock (_sync) _logLines.Add((level, message));
             Console.WriteLine($"{level}: {message}");
         }
 
         public void ShowOkPopup(string title, string message)
         {
-            lock (_sync) Popups.Add(message);
+            lock (_sync) _popups.Add(message);
             Console.WriteLine($"[Popup {title}] {message}");
         }
 
@@ -449,7 +464,7 @@ namespace Resto.Front.Api
             bool? answer;
             lock (_sync)
             {
-                Popups.Add(message);
+                _popups.Add(message);
                 answer = _popupAnswers.Count > 0 ? _popupAnswers.Dequeue() : null;
             }
             Console.WriteLine($"[Popup {title}] {message}\n  answered: {(answer == null ? "Cancel" : answer.Value ? "Yes" : "No")}");

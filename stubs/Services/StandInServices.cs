@@ -19,7 +19,8 @@ namespace TalsaVan.Services
 {
     public class StandInServices : IDisposable
     {
-        private readonly object _sync = new object();
+        /// <summary>Held while a request is handled; lock it to read the records.</summary>
+        public object SyncRoot { get; } = new object();
         private readonly HttpListener _listener = new HttpListener();
         private readonly string _user;
         private readonly string _password;
@@ -102,7 +103,7 @@ namespace TalsaVan.Services
                 string requestBody;
                 using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
                     requestBody = reader.ReadToEnd();
-                lock (_sync)
+                lock (SyncRoot)
                     (status, body) = Handle(context.Request, requestBody);
             }
             catch (Exception ex)
