@@ -130,7 +130,7 @@ namespace TalsaVan.Tests
             }
         }
 
-        private static int FreePort()
+        public static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();

@@ -1,0 +1,376 @@
+using System;
+using System.Collections.Specialized;
+using System.Linq;
+using System.Threading;
+using Resto.Front.Api;
+using Resto.Front.Api.Data.Brd;
+using Resto.Front.Api.Data.Orders;
+using Resto.Front.Api.Data.Payments;
+using Resto.Front.Plugin.TalsaVan;
+using Resto.Front.Plugin.TalsaVan.Models.Transport.DTOs;
+using TalsaVan.Services;
+using Xunit;
+using Settings = Resto.Front.Plugin.TalsaVan.Properties.Settings;
+
+namespace TalsaVan.Tests
+{
+    /// <summary>The rules, branches and error paths that the jobs rest on.</summary>
+    [Collection("Plugin")]
+    public class RuleTests
+    {
+        private readonly PluginFixture _f;
+
+        public RuleTests(PluginFixture fixture)
+        {
+            _f = fixture;
+        }
+
+        #region Start
+
+        [Fact]
+        public void Start_without_active_TalsaVan_type_shuts_down_and_reports_unknown_forced_type()
+        {
+            var forced = Settings.Default.forcedPaymentsTypesIds;
+            var unknownId = Guid.NewGuid().ToString();
+            Settings.Default.forcedPaymentsTypesIds = new StringCollection { unknownId };
+            _f.TalsaVanType.IsActive = false;
+            var mark = _f.Front.Messages.Count;
+            TalsaVanPlugin plugin = null;
+            try
+            {
+                plugin = new TalsaVanPlugin();
+
+                var errors = _f.MessagesSince(mark).Where(m => m.Kind == "Error").Select(m => m.Text).ToList();
+                Assert.Contains(errors, m => m.Contains(unknownId));
+                Assert.Contains(errors, m => m.StartsWith("Необходимо настроить внешний тип оплаты"));
+                Assert.Contains("Plugin is not configured.", _f.Front.ShutdownRequests);
+                Assert.DoesNotContain(Guid.Parse(unknownId), TalsaVanPlugin.ForcedPaymentTypesIds);
+            }
+            finally
+            {
+                plugin?.Dispose();
+                _f.TalsaVanType.IsActive = true;
+                TalsaVanPlugin.TalsaVanPaymentType = _f.TalsaVanType;
+                Settings.Default.forcedPaymentsTypesIds = forced;
+            }
+        }
+
+        #endregion
+
+        #region Bill printing
+
+        [Fact]
+        public void Bill_printing_gives_warnings_instead_of_QR()
+        {
+            var mark = _f.Front.Messages.Count;
+            var storned = _f.NewOrder();
+            _f.Front.AddPaymentItem(10, null, _f.Cash, storned, _f.Credentials);
+            TalsaVanPlugin.StornedOrders.Add(storned.Id);
+            var processed = _f.NewOrder();
+            ((PaymentItem)_f.Front.AddPaymentItem(10, null, _f.Cash, processed, _f.Credentials)).Status = PaymentStatus.Processed;
+            var prepay = _f.NewOrder();
+            ((PaymentItem)_f.Front.AddPaymentItem(10, null, _f.Cash, prepay, _f.Credentials)).IsPrepay = true;
+            var untyped = _f.Front.CreateOrder(null);
+            untyped.AddProduct("Tea", 50);
+            var hall = _f.NewOrder(_f.Hall);
+            try
+            {
+                Assert.All(new[] { storned, processed, prepay, untyped, hall }, order => Assert.Null(_f.PrintQr(order)));
+
+                Assert.Equal(new[]
+                {
+                    "Невозможно сгенерировать QR для сторнированного заказа",
+                    $"В заказе #{processed.Number} присутсвуют проведенные платежи\nQR-код на оплату не будет сгенерирован",
+                    $"В заказе #{prepay.Number} присутсвуют проведенные платежи\nQR-код на оплату не будет сгенерирован",
+                    $"Укажите тип для заказа {untyped.Number}"
+                }, _f.MessagesSince(mark).Where(m => m.Kind == "Warning").Select(m => m.Text));
+                Assert.Contains(_f.Front.LogLines, l => l.Text.StartsWith($"Order #{hall.Number} ({hall.Id}) not cheked. Status"));
+                lock (_f.Services.SyncRoot)
+                    Assert.DoesNotContain(_f.Services.Invoices, i => i.OrderId >= storned.Number && i.OrderId <= hall.Number);
+            }
+            finally
+            {
+                TalsaVanPlugin.StornedOrders.Remove(storned.Id);
+            }
+        }
+
+        [Fact]
+        public void Invoice_is_for_the_sum_less_forced_payments_with_cart_only_when_it_matches()
+        {
+            var withBonus = _f.NewOrder();
+            _f.Front.AddPaymentItem(100, null, _f.Bonus, withBonus, _f.Credentials);
+            var withService = _f.NewOrder();
+            withService.AddProduct("Delivery", 99.5m, 1, null, null, ProductType.Service);
+
+            _f.PrintQr(withBonus);
+            _f.PrintQr(withService);
+
+            var bonusInvoice = _f.LastInvoice(withBonus);
+            Assert.Equal(withBonus.ResultSum - 100, bonusInvoice.Amount);
+            Assert.Null(bonusInvoice.Cart);
+            var cart = _f.LastInvoice(withService).Cart;
+            Assert.Equal(new[] { ("Coffee", "goods", 150m, 2m), ("Syrup", "goods", 30m, 1m), ("Delivery", "service", 99.5m, 1m) },
+                cart.Select(line => ((string)line["name"], (string)line["item_type"], (decimal)line["price"], (decimal)line["quantity"])));
+            Assert.Equal("vat20", (string)cart[0]["tax"]);
+            Assert.Equal("none", (string)cart[2]["tax"]);
+        }
+
+        [Fact]
+        public void Reprint_after_sum_change_bumps_invoice_number_prefix()
+        {
+            var order = _f.NewOrder();
+            _f.PrintQr(order);
+            PluginFixture.WaitUntil(() => _f.StoredData(order) != null, "the invoice is stored");
+            var first = _f.StoredData(order);
+
+            order.AddProduct("Cake", 200);
+            _f.PrintQr(order);
+            PluginFixture.WaitUntil(() => _f.StoredData(order).OrderResultSum == order.ResultSum, "the new sum is stored");
+            order.AddProduct("Water", 40);
+            _f.PrintQr(order);
+            PluginFixture.WaitUntil(() => _f.StoredData(order).OrderResultSum == order.ResultSum, "the newer sum is stored");
+
+            var stored = _f.StoredData(order);
+            Assert.Equal(long.Parse("5501" + first.InvoiceNumber), stored.InvoiceNumber);
+            Assert.Equal(_f.LastInvoice(order).Id, stored.PkInvoiceId);
+        }
+
+        [Fact]
+        public void Non_sbp_psType_puts_invoice_URL_in_QR_with_configured_size_and_correction()
+        {
+            Settings.Default.psType = "card";
+            try
+            {
+                var order = _f.NewOrder();
+                var qrcode = _f.PrintQr(order).Descendants("qrcode").Single();
+
+                var invoice = _f.LastInvoice(order);
+                Assert.Equal(invoice.Url, qrcode.Value);
+                Assert.Null(invoice.PaymentId);
+                Assert.Equal("small", qrcode.Attribute("size").Value);
+                Assert.Equal("ultra", qrcode.Attribute("correction").Value);
+            }
+            finally
+            {
+                Settings.Default.psType = "sbp_default";
+            }
+        }
+
+        #endregion
+
+        #region Status check
+
+        [Fact]
+        public void Expired_invoice_is_reported_and_its_data_dropped()
+        {
+            var order = _f.NewOrder();
+            _f.PrintQr(order);
+            PluginFixture.WaitUntil(() => _f.StoredData(order) != null, "the invoice is stored");
+            var mark = _f.Front.Messages.Count;
+
+            lock (_f.Services.SyncRoot)
+                _f.LastInvoice(order).Expiry = DateTime.Now.AddMinutes(-1);
+
+            PluginFixture.WaitUntil(() => _f.StoredData(order) == null, "the data is dropped");
+            Assert.Contains(("Error", $"Счет на оплату заказа {order.Number} был отменен в TalsaVan. Отмените оплату и сформируйте QR-код заново."),
+                _f.MessagesSince(mark));
+            Assert.Empty(order.Payments);
+        }
+
+        [Fact]
+        public void Pending_invoice_waits_then_non_forced_payments_are_replaced_by_TalsaVan_payment()
+        {
+            var order = _f.NewOrder();
+            var cash = _f.Front.AddPaymentItem(50, null, _f.Cash, order, _f.Credentials);
+            var bonus = _f.Front.AddPaymentItem(100, null, _f.Bonus, order, _f.Credentials);
+            var qr = _f.PrintQr(order);
+            PluginFixture.WaitUntil(() => _f.StoredData(order) != null, "the invoice is stored");
+
+            Thread.Sleep(2500);
+            Assert.Equal(OrderStatus.Bill, order.Status);
+            Assert.NotNull(_f.StoredData(order));
+
+            _f.GuestOpens(qr);
+            PluginFixture.WaitUntil(() => order.Status == OrderStatus.Closed, "the order is closed");
+            Assert.Equal(new[] { ("Bonus", bonus.Sum), ("TalsaVan", order.ResultSum - bonus.Sum) },
+                order.Payments.Select(p => (p.Type.Name, p.Sum)));
+            Assert.DoesNotContain(order.Payments, p => p.Id == cash.Id);
+        }
+
+        [Fact]
+        public void Closed_personal_shift_is_reported_and_order_paid_once_it_opens()
+        {
+            _f.Cashier.PersonalShiftOpen = false;
+            var mark = _f.Front.Messages.Count;
+            try
+            {
+                var order = _f.NewOrder();
+                _f.GuestOpens(_f.PrintQr(order));
+
+                PluginFixture.WaitUntil(() => _f.MessagesSince(mark).Contains(("Error",
+                    "Необходимо открыть личную смену у пользователя с пинкодом " + Settings.Default.iikoUserPin)), "the shift message");
+                Assert.NotEqual(OrderStatus.Closed, order.Status);
+
+                _f.Cashier.PersonalShiftOpen = true;
+                PluginFixture.WaitUntil(() => order.Status == OrderStatus.Closed, "the order is closed");
+            }
+            finally
+            {
+                _f.Cashier.PersonalShiftOpen = true;
+            }
+        }
+
+        [Fact]
+        public void Order_open_on_cashier_screen_is_retried_until_released()
+        {
+            var order = _f.NewOrder();
+            var qr = _f.PrintQr(order);
+            PluginFixture.WaitUntil(() => _f.StoredData(order) != null, "the invoice is stored");
+            var mark = _f.Front.Messages.Count;
+            _f.Front.OrderOnScreen = order.Id;
+            try
+            {
+                _f.GuestOpens(qr);
+                PluginFixture.WaitUntil(() => _f.MessagesSince(mark).Contains(("Error",
+                    $"Не могу добавить внешний платеж TalsaVan, необходимо выйти из-за заказа {order.Number}")), "the in-use message");
+                Assert.Empty(order.Payments);
+            }
+            finally
+            {
+                _f.Front.OrderOnScreen = null;
+            }
+            PluginFixture.WaitUntil(() => order.Status == OrderStatus.Closed, "the order is closed");
+            Assert.Equal(order.ResultSum, order.Payments.Where(p => p.Type.Id == _f.TalsaVanType.Id).Sum(p => p.Sum));
+        }
+
+        [Fact]
+        public void Courier_delivery_not_on_its_way_is_warned_and_kept_for_next_tick()
+        {
+            Settings.Default.handleAllOrdersTypes = true;
+            var order = _f.NewDelivery(DeliveryStatus.Waiting);
+            var mark = _f.Front.Messages.Count;
+            try
+            {
+                _f.GuestOpens(_f.PrintQr(order));
+
+                PluginFixture.WaitUntil(() => _f.MessagesSince(mark).Contains(("Warning",
+                    $"Не могу перевести заказ №{order.Number} в статус \"Доставлен\"\nПереведите заказ в статус \"Отправлен\"")), "the warning");
+                Assert.NotNull(_f.StoredData(order));
+                Assert.DoesNotContain(_f.Services.CloseCommands, c => c.DeliveryId == order.DeliveryId && c.State == "Success");
+
+                order.DeliveryStatus = DeliveryStatus.OnWay;
+                PluginFixture.WaitUntil(() => order.DeliveryStatus == DeliveryStatus.Delivered, "the delivery is delivered");
+            }
+            finally
+            {
+                Settings.Default.handleAllOrdersTypes = false;
+                PluginFixture.WaitUntil(() => _f.Services.CloseCommands.Any(c => c.DeliveryId == order.DeliveryId), "the close command");
+                PluginFixture.WaitUntil(() => order.Payments.Count == 1, "the payment is in place");
+                _f.Front.PayOrder(_f.Credentials, order);
+            }
+        }
+
+        #endregion
+
+        #region Refund
+
+        [Fact]
+        public void Refund_failure_answered_No_refunds_only_in_front_and_Cancel_aborts_storno()
+        {
+            var refusedNo = _f.PaidOrder();
+            var refusedCancel = _f.PaidOrder();
+            lock (_f.Services.SyncRoot)
+            {
+                foreach (var invoice in new[] { _f.LastInvoice(refusedNo), _f.LastInvoice(refusedCancel) })
+                    invoice.Refunded = invoice.Amount;
+            }
+
+            _f.Front.QueuePopupAnswer(false);
+            Assert.True(_f.Front.Storno(refusedNo.Id));
+            _f.Front.QueuePopupAnswer(null);
+            Assert.False(_f.Front.Storno(refusedCancel.Id));
+
+            Assert.Equal(OrderStatus.Deleted, refusedNo.Status);
+            Assert.Contains(refusedNo.Id, TalsaVanPlugin.StornedOrders);
+            Assert.Contains("Возврат средств через TalsaVan отменен. Необходимо вручную произвести возврат средств в личном кабинете TalsaVan.", _f.Front.Popups);
+            Assert.Equal(OrderStatus.Closed, refusedCancel.Status);
+            Assert.DoesNotContain(refusedCancel.Id, TalsaVanPlugin.StornedOrders);
+        }
+
+        [Fact]
+        public void Refund_without_stored_payment_number_asks_for_manual_refund()
+        {
+            var order = _f.NewOrder();
+            _f.Front.AddPaymentItem(order.ResultSum, null, _f.TalsaVanType, order, _f.Credentials);
+            _f.Front.PayOrder(_f.Credentials, order);
+            var refunds = _f.Services.Refunds.Count;
+
+            Assert.True(_f.Front.Storno(order.Id));
+
+            Assert.Contains($"Ошибка при возврате оплаты по заказу({order.Number}). Необходимо вручную произвести возврат средств в личном кабинете TalsaVan.", _f.Front.Popups);
+            Assert.Equal(refunds, _f.Services.Refunds.Count);
+            Assert.Contains(order.Id, TalsaVanPlugin.StornedOrders);
+        }
+
+        [Fact]
+        public void Partial_refund_sends_the_smaller_amount()
+        {
+            var order = _f.PaidOrder();
+            var invoice = _f.LastInvoice(order);
+
+            _f.Front.PaymentSystems.Single().ReturnPayment(100, order.Id, _f.TalsaVanType.Id, Guid.NewGuid(), null, null, null, _f.Front, null);
+
+            var refund = _f.Services.Refunds.Last();
+            Assert.Equal(invoice.PaymentId, refund.PaymentId);
+            Assert.Equal(100, refund.Amount);
+            Assert.Equal("[]", refund.Cart);
+            Assert.Equal("partially_refunded", invoice.Status);
+        }
+
+        #endregion
+
+        #region Transport client
+
+        [Fact]
+        public void Transport_client_gets_new_token_on_401_and_repeats_request()
+        {
+            _f.Services.TransportTokenLifetime = TimeSpan.FromSeconds(1);
+            try
+            {
+                var client = new TransportApiClient();
+                Thread.Sleep(1500);
+                var deliveryId = Guid.NewGuid();
+
+                var response = client.CloseDeliveryOrderByID(deliveryId);
+
+                Assert.NotNull(response);
+                Assert.Contains(_f.Services.CloseCommands, c => c.DeliveryId == deliveryId && c.CorrelationId == response.CorrelationId);
+            }
+            finally
+            {
+                _f.Services.TransportTokenLifetime = TimeSpan.FromHours(1);
+            }
+        }
+
+        [Fact]
+        public void Transport_client_throws_for_unauthorized_login()
+        {
+            var otherKey = new StandInServices(PluginFixture.FreePort(), "admin", "secret", "other-key");
+            otherKey.Start();
+            Settings.Default.transportApiUrl = otherKey.BaseUrl;
+            try
+            {
+                var ex = Assert.Throws<AggregateException>(() => new TransportApiClient());
+
+                Assert.Equal($"Login {PluginFixture.TransportKey} is not authorized.", ex.InnerException.Message);
+            }
+            finally
+            {
+                Settings.Default.transportApiUrl = _f.Services.BaseUrl;
+                otherKey.Dispose();
+            }
+        }
+
+        #endregion
+    }
+}
