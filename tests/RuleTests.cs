@@ -95,6 +95,51 @@ namespace TalsaVan.Tests
         }
 
         [Fact]
+        public void Non_main_terminal_without_removePrepays_prints_QR_only_for_order_without_payments()
+        {
+            // RemovePrepays is read once per process, so this runs in a domain of its own.
+            var domain = AppDomain.CreateDomain("removePrepays off", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                domain.SetData("url", _f.Services.BaseUrl);
+                domain.DoCallBack(PrintBillsWithoutRemovePrepays);
+
+                Assert.Equal(new[] { "systems 0", "with payment 0", "without payments 1",
+                    "Warning: В заказе #1 присутсвуют платежи\nQR-код на оплату не будет сгенерирован" }, (string[])domain.GetData("result"));
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        private static void PrintBillsWithoutRemovePrepays()
+        {
+            Settings.Default.removePrepays = false;
+            Settings.Default.TALSAVAN_LK_URL = (string)AppDomain.CurrentDomain.GetData("url");
+            Settings.Default.TALSAVAN_LK_USER = "admin";
+            Settings.Default.TALSAVAN_LK_PASS = "secret";
+            var front = new InMemoryFront { IsMainTerminal = false };
+            front.AddUser("Cashier", Settings.Default.iikoUserPin, true);
+            var cash = front.AddPaymentType("Cash");
+            var takeOut = new OrderType("Take-out", Resto.Front.Api.Data.Organization.OrderServiceTypes.TakeOut);
+            var withPayment = front.CreateOrder(takeOut);
+            withPayment.AddProduct("Tea", 50);
+            front.AddPaymentItem(10, null, cash, withPayment, front.AuthenticateByPin(Settings.Default.iikoUserPin));
+            var withoutPayments = front.CreateOrder(takeOut);
+            withoutPayments.AddProduct("Tea", 50);
+            using (new TalsaVanPlugin())
+            {
+                AppDomain.CurrentDomain.SetData("result", new[]
+                {
+                    $"systems {front.PaymentSystems.Count}",
+                    $"with payment {front.PrintBill(withPayment.Id).Count}",
+                    $"without payments {front.PrintBill(withoutPayments.Id).Count}"
+                }.Concat(front.Messages.Where(m => m.Kind != "Notification").Select(m => $"{m.Kind}: {m.Text}")).ToArray());
+            }
+        }
+
+        [Fact]
         public void Invoice_is_for_the_sum_less_forced_payments_with_cart_only_when_it_matches()
         {
             var withBonus = _f.NewOrder();
@@ -161,20 +206,28 @@ namespace TalsaVan.Tests
         #region Status check
 
         [Fact]
-        public void Expired_invoice_is_reported_and_its_data_dropped()
+        public void Expired_or_unknown_invoice_status_is_reported_and_its_data_dropped()
         {
-            var order = _f.NewOrder();
-            _f.PrintQr(order);
-            PluginFixture.WaitUntil(() => _f.StoredData(order) != null, "the invoice is stored");
+            var expired = _f.NewOrder();
+            var unknown = _f.NewOrder();
+            _f.PrintQr(expired);
+            _f.PrintQr(unknown);
+            PluginFixture.WaitUntil(() => _f.StoredData(expired) != null && _f.StoredData(unknown) != null, "the invoices are stored");
             var mark = _f.Front.Messages.Count;
 
             lock (_f.Services.SyncRoot)
-                _f.LastInvoice(order).Expiry = DateTime.Now.AddMinutes(-1);
+            {
+                _f.LastInvoice(expired).Expiry = DateTime.Now.AddMinutes(-1);
+                _f.LastInvoice(unknown).Status = "refunding";
+            }
 
-            PluginFixture.WaitUntil(() => _f.StoredData(order) == null, "the data is dropped");
-            Assert.Contains(("Error", $"Счет на оплату заказа {order.Number} был отменен в TalsaVan. Отмените оплату и сформируйте QR-код заново."),
+            PluginFixture.WaitUntil(() => _f.StoredData(expired) == null && _f.StoredData(unknown) == null, "the data is dropped");
+            Assert.Contains(("Error", $"Счет на оплату заказа {expired.Number} был отменен в TalsaVan. Отмените оплату и сформируйте QR-код заново."),
                 _f.MessagesSince(mark));
-            Assert.Empty(order.Payments);
+            Assert.Contains(("Error", $"Счет на оплату заказа {unknown.Number} не найден в TalsaVan. Отмените оплату и сформируйте QR-код заново."),
+                _f.MessagesSince(mark));
+            Assert.Empty(expired.Payments);
+            Assert.Empty(unknown.Payments);
         }
 
         [Fact]
