@@ -64,6 +64,10 @@ namespace TalsaVan.Example
             Console.WriteLine($"Storno {(storned ? "completed" : "aborted")}, order is {order.Status}");
             Console.WriteLine(front.LogLines.Last(l => l.Text.StartsWith("Payment returned") || l.Text.Contains("RefundOrderPayment")).Text);
 
+            // The plugin looks at a closed order again five seconds after it closes.
+            for (var i = 0; i < 10 && !front.LogLines.Any(l => l.Text.StartsWith($"Order {order.Number} ('{order.Id}') was closed")); i++)
+                Thread.Sleep(1000);
+
             Step("Closing the cafe session and unloading the plugin");
             front.CloseCafeSession();
             plugin.Dispose();

@@ -178,6 +178,8 @@ namespace Resto.Front.Api
             var order = GetOrder(orderId);
             if (order.Status != OrderStatus.Closed)
                 throw new InvalidOperationException($"Only a closed order can be storned, order {order.Number} is {order.Status}");
+            User cashier;
+            lock (_sync) cashier = _users.FirstOrDefault();
             foreach (var payment in order.PaymentItems.ToList())
             {
                 var processor = PaymentSystems.FirstOrDefault(p => p.PaymentSystemKey == payment.PaymentType.PaymentSystemKey);
@@ -186,7 +188,7 @@ namespace Resto.Front.Api
                 try
                 {
                     processor.ReturnPayment(payment.Sum, order.Id, payment.PaymentType.Id, Guid.NewGuid(), this,
-                        _users.FirstOrDefault(), this, this, this);
+                        cashier, this, this, this);
                 }
                 catch (OperationCanceledException)
                 {
