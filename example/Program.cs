@@ -58,6 +58,9 @@ namespace TalsaVan.Example
                               string.Join(", ", order.Payments.Select(p => $"{p.Type.Name} {p.Sum} ({p.Status})")));
             if (order.Status != OrderStatus.Closed)
                 return 1;
+            // The plugin stores the payment's id for the refund five seconds after the check.
+            for (var i = 0; i < 10 && front.TryGetOrderExternalDataByKey(order, "TalsaVan") == null; i++)
+                Thread.Sleep(1000);
 
             Step("Storno through the front (refund through TalsaVan)");
             var storned = front.Storno(order.Id);

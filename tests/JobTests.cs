@@ -39,11 +39,11 @@ namespace TalsaVan.Tests
             var invoice = _f.LastInvoice(order);
             Assert.Equal(order.ResultSum, invoice.Amount);
             Assert.Equal(Settings.Default.qrCaption, qr.Descendants("f1").Single().Value);
-            Assert.Equal($"{_f.Services.BaseUrl}qr/{invoice.PaymentId}", qr.Descendants("qrcode").Single().Value);
+            Assert.Equal($"{_f.Services.BaseUrl}qr/{invoice.QrId}", qr.Descendants("qrcode").Single().Value);
             Assert.Equal(OrderStatus.Bill, order.Status);
             PluginFixture.WaitUntil(() => _f.StoredData(order) != null, "the invoice is stored");
             Assert.Equal(invoice.Id, _f.StoredData(order).PkInvoiceId);
-            Assert.Equal(invoice.PaymentId, _f.StoredData(order).PaymentNumber);
+            Assert.Equal(invoice.QrId, _f.StoredData(order).PaymentNumber);
         }
 
         [Fact]
@@ -100,7 +100,7 @@ namespace TalsaVan.Tests
         }
 
         [Fact]
-        public void Order_closed_without_TalsaVan_payment_is_dropped_from_checking()
+        public void Order_closed_without_TalsaVan_payment_loses_its_stored_data()
         {
             var order = _f.NewOrder();
             _f.PrintQr(order);
@@ -109,8 +109,8 @@ namespace TalsaVan.Tests
             _f.Front.AddPaymentItem(order.ResultSum, null, _f.Cash, order, _f.Credentials);
             _f.Front.PayOrder(_f.Credentials, order);
 
-            PluginFixture.WaitUntil(() => _f.Front.LogLines.Any(l => l.Text == "Order closed not through talsavan"),
-                "the plugin drops the order's data");
+            PluginFixture.WaitUntil(() => _f.StoredData(order) == null, "the plugin drops the order's data");
+            Assert.Contains(_f.Front.LogLines, l => l.Text == "Order closed not through talsavan");
         }
 
         [Fact]

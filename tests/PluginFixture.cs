@@ -108,12 +108,16 @@ namespace TalsaVan.Tests
                 client.DownloadString(qr.Descendants("qrcode").Single().Value);
         }
 
-        /// <summary>Prints the bill, lets the guest pay, and waits until the plugin has closed the order.</summary>
+        /// <summary>
+        /// Prints the bill, lets the guest pay, and waits until the plugin has closed the order and
+        /// stored the payment's id for refunds.
+        /// </summary>
         public Order PaidOrder()
         {
             var order = NewOrder();
             GuestOpens(PrintQr(order));
-            WaitUntil(() => order.Status == OrderStatus.Closed, "the order is closed");
+            WaitUntil(() => order.Status == OrderStatus.Closed && StoredData(order)?.PaymentNumber == LastInvoice(order).PaymentId,
+                "the order is closed and its payment id stored");
             return order;
         }
 

@@ -275,14 +275,25 @@ namespace Resto.Front.Api
             lock (_sync) return GetOrder(order.Id).ExternalData.TryGetValue(key, out var value) ? value : null;
         }
 
+        // Only public external data (sent to the server) is frozen once the order is closed; the
+        // terminal's private data can still be added and deleted.
         public void AddOrderExternalData(string key, string value, bool isPublic, IOrder order, ICredentials credentials)
         {
-            Change(order, o => o.ExternalData[key] = value);
+            Change(order, o =>
+            {
+                o.ExternalData[key] = value;
+                if (isPublic) o.PublicExternalDataKeys.Add(key);
+                else o.PublicExternalDataKeys.Remove(key);
+            }, !isPublic && !GetOrder(order.Id).PublicExternalDataKeys.Contains(key));
         }
 
         public void DeleteOrderExternalData(string key, IOrder order, ICredentials credentials)
         {
-            Change(order, o => o.ExternalData.Remove(key));
+            Change(order, o =>
+            {
+                o.ExternalData.Remove(key);
+                o.PublicExternalDataKeys.Remove(key);
+            }, !GetOrder(order.Id).PublicExternalDataKeys.Contains(key));
         }
 
         public IPaymentItem AddPaymentItem(decimal sum, object additionalData, IPaymentType paymentType, IOrder order, ICredentials credentials)
@@ -388,16 +399,16 @@ namespace Resto.Front.Api
         }
 
         /// <summary>
-        /// Every change goes through here: a closed or deleted order can't be changed, an order on
-        /// the cashier's screen is in use except inside TryEditCurrentOrder, and the change is
-        /// announced once made.
+        /// Every change goes through here: a closed or deleted order can't be changed (its private
+        /// external data aside), an order on the cashier's screen is in use except inside
+        /// TryEditCurrentOrder, and the change is announced once made.
         /// </summary>
-        private void Change(IOrder orderRef, Action<Order> change)
+        private void Change(IOrder orderRef, Action<Order> change, bool allowedWhenClosed = false)
         {
             var order = GetOrder(orderRef.Id);
             lock (_sync)
             {
-                if (order.Status == OrderStatus.Closed || order.Status == OrderStatus.Deleted)
+                if (!allowedWhenClosed && (order.Status == OrderStatus.Closed || order.Status == OrderStatus.Deleted))
                     throw new InvalidOperationException($"Order {order.Number} is {order.Status} and can't be changed");
                 if (OrderOnScreen == order.Id && _orderInEdit != order.Id)
                     throw new EntityAlreadyInUseException(InUseMessage);
@@ -627,6 +638,7 @@ namespace Resto.Front.Api
         public List<IOrderItem> ItemList { get; } = new List<IOrderItem>();
         public List<PaymentItem> PaymentItems { get; } = new List<PaymentItem>();
         public Dictionary<string, string> ExternalData { get; } = new Dictionary<string, string>();
+        public HashSet<string> PublicExternalDataKeys { get; } = new HashSet<string>();
 
         public IReadOnlyList<IOrderItem> Items => ItemList.ToList();
         public IReadOnlyList<IPaymentItem> Payments => PaymentItems.ToList();

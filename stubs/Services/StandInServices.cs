@@ -125,7 +125,7 @@ namespace TalsaVan.Services
 
             var query = request.QueryString;
             if (request.HttpMethod == "GET" && path.StartsWith("/qr/"))
-                return PayInvoice(Invoices.FirstOrDefault(i => i.PaymentId?.ToString() == path.Substring(4).Trim('/')));
+                return PayInvoice(Invoices.FirstOrDefault(i => i.QrId?.ToString() == path.Substring(4).Trim('/')));
             if (request.HttpMethod == "GET" && path.StartsWith("/invoice/") && query["returnFormat"] == null)
                 return PayInvoice(FindInvoice(path.Substring(9).Trim('/')));
 
@@ -203,14 +203,14 @@ namespace TalsaVan.Services
                 return (200, Fail("Invoice not found"));
             if (invoice.CurrentStatus != "created" && invoice.CurrentStatus != "sent")
                 return (200, Fail($"Invoice {invoice.Id} is {invoice.CurrentStatus}"));
-            invoice.PaymentId = ++_lastId;
+            invoice.QrId = ++_lastId;
             invoice.PsType = psType;
             invoice.Status = "sent";
-            var qrLink = $"{BaseUrl}qr/{invoice.PaymentId}";
+            var qrLink = $"{BaseUrl}qr/{invoice.QrId}";
             return (200, new
             {
-                payment_id = invoice.PaymentId,
-                qr_code = $"SBP|{invoice.PaymentId}|{invoice.Amount.ToString(CultureInfo.InvariantCulture)}",
+                payment_id = invoice.QrId,
+                qr_code = $"SBP|{invoice.QrId}|{invoice.Amount.ToString(CultureInfo.InvariantCulture)}",
                 qr_link = qrLink
             });
         }
@@ -222,7 +222,9 @@ namespace TalsaVan.Services
                 return (404, "No such payment");
             if (invoice.CurrentStatus != "created" && invoice.CurrentStatus != "sent")
                 return (409, $"Invoice {invoice.Id} is {invoice.CurrentStatus}");
-            invoice.PaymentId = invoice.PaymentId ?? ++_lastId;
+            // The QR names the payment request; the payment made through it gets its own id, which
+            // the invoice status reports and a refund takes.
+            invoice.PaymentId = ++_lastId;
             invoice.Status = "paid";
             return (200, $"Invoice {invoice.Id} paid: {invoice.Amount.ToString(CultureInfo.InvariantCulture)}");
         }
@@ -312,6 +314,7 @@ namespace TalsaVan.Services
         public JArray Cart { get; set; }
         public DateTime Expiry { get; set; }
         public string PsType { get; set; }
+        public long? QrId { get; set; }
         public long? PaymentId { get; set; }
         public decimal Refunded { get; set; }
         public string Status { get; set; } = "created";
