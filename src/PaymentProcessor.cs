@@ -119,6 +119,7 @@ namespace Resto.Front.Plugin.TalsaVan
                         if (TalsaVanPlugin.TalsaVanClient.RefundOrderPayment(paymentNum, resultSum, sum, out paymentStatus, out paymentStatusError))
                         {
                             PluginContext.Log.Info($"Payment returned successfully ({order.Number})");
+                            repeate = false;
                             break;
                         }
                         else if (paymentStatus != "success")

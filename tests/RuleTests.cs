@@ -351,6 +351,33 @@ namespace TalsaVan.Tests
         }
 
         [Fact]
+        public void Refund_retry_answered_Yes_that_succeeds_refunds_once()
+        {
+            var order = _f.PaidOrder();
+            var invoice = _f.LastInvoice(order);
+            lock (_f.Services.SyncRoot)
+            {
+                invoice.Status = "refunded";
+                invoice.Refunded = invoice.Amount;
+            }
+
+            _f.Front.QueuePopupAnswer(true, () =>
+            {
+                lock (_f.Services.SyncRoot)
+                {
+                    invoice.Status = "paid";
+                    invoice.Refunded = 0;
+                }
+            });
+            Assert.True(_f.Front.Storno(order.Id));
+
+            Assert.Equal(OrderStatus.Deleted, order.Status);
+            Assert.Contains(order.Id, TalsaVanPlugin.StornedOrders);
+            Assert.Single(_f.Services.Refunds, r => r.PaymentId == invoice.PaymentId);
+            Assert.Single(_f.Front.Popups, p => p.StartsWith($"Ошибка при возврате оплаты по заказу {order.Number}."));
+        }
+
+        [Fact]
         public void Refund_without_stored_payment_number_asks_for_manual_refund()
         {
             var order = _f.NewOrder();

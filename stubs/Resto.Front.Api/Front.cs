@@ -51,7 +51,7 @@ namespace Resto.Front.Api
         private readonly List<Reserve> _reserves = new List<Reserve>();
         private readonly List<IPaymentProcessor> _paymentSystems = new List<IPaymentProcessor>();
         private readonly List<Func<Guid, BillCheque>> _billChequeHandlers = new List<Func<Guid, BillCheque>>();
-        private readonly Queue<bool?> _popupAnswers = new Queue<bool?>();
+        private readonly Queue<(bool?, Action)> _popupAnswers = new Queue<(bool?, Action)>();
         private readonly Subject<EntityChangedEventArgs<IOrder>> _orderChanged = new Subject<EntityChangedEventArgs<IOrder>>();
         private readonly Subject<(IReceiptPrinter, IViewManager)> _cafeSessionClosing = new Subject<(IReceiptPrinter, IViewManager)>();
         private readonly IScheduler _notifier = new EventLoopScheduler();
@@ -145,10 +145,13 @@ namespace Resto.Front.Api
             return reserve;
         }
 
-        /// <summary>The answer the next yes/no/cancel popup gets: true, false, or null for cancel.</summary>
-        public void QueuePopupAnswer(bool? answer)
+        /// <summary>
+        /// The answer the next yes/no/cancel popup gets: true, false, or null for cancel;
+        /// whenShown runs once that popup has been shown, before the answer is returned.
+        /// </summary>
+        public void QueuePopupAnswer(bool? answer, Action whenShown = null)
         {
-            lock (_sync) _popupAnswers.Enqueue(answer);
+            lock (_sync) _popupAnswers.Enqueue((answer, whenShown));
         }
 
         /// <summary>
@@ -474,13 +477,15 @@ namespace Resto.Front.Api
 
         public bool? ShowYesNoCancelPopup(string title, string message)
         {
-            bool? answer;
+            (bool? answer, Action whenShown) = (null, null);
             lock (_sync)
             {
                 _popups.Add(message);
-                answer = _popupAnswers.Count > 0 ? _popupAnswers.Dequeue() : null;
+                if (_popupAnswers.Count > 0)
+                    (answer, whenShown) = _popupAnswers.Dequeue();
             }
             Console.WriteLine($"[Popup {title}] {message}\n  answered: {(answer == null ? "Cancel" : answer.Value ? "Yes" : "No")}");
+            whenShown?.Invoke();
             return answer;
         }
 
