@@ -102,6 +102,9 @@ namespace Resto.Front.Plugin.TalsaVan
                     var paymentNum = OrderExternalDataHelper.GetOrderPaymentNumber(orderId);
                     var resultSum = OrderExternalDataHelper.GetOrderResultSum(orderId);
                     PluginContext.Log.Info($"Returning: sum {resultSum}, payment {paymentNum}, order {order.Number}");
+                    // Reset so that a "Yes" from an earlier exception does not repeat the outer
+                    // loop once the inner loop has finished or the branch below has continued.
+                    repeate = false;
                     // A zero payment number means no provider payment is stored. "continue" jumps
                     // to the outer condition, which is false here, so the loop ends and the order
                     // still reaches StornedOrders.
@@ -111,9 +114,6 @@ namespace Resto.Front.Plugin.TalsaVan
                         viewManager.ShowOkPopup("TalsaVan", $"Ошибка при возврате оплаты по заказу({order.Number}). Необходимо вручную произвести возврат средств в личном кабинете TalsaVan.");
                         continue;
                     }
-                    // Reset so that a "Yes" from an earlier exception does not repeat the outer
-                    // loop once the inner loop has finished.
-                    repeate = false;
                     do
                     {
                         if (TalsaVanPlugin.TalsaVanClient.RefundOrderPayment(paymentNum, resultSum, sum, out paymentStatus, out paymentStatusError))

@@ -136,16 +136,16 @@ namespace Resto.Front.Plugin.TalsaVan
             {
                 var order = PluginContext.Operations.GetOrderById(orderId);
 
+                // часто попадались случаи, когда сторнированный заказ по какой-то причине сгенерировал еще одну накладную с QR,
+                // по которому нельзя отследить информацию о заказе, данный код это исправляет
+                if (StornedOrders.Contains(orderId))
+                {
+                    PluginContext.Operations.AddWarningMessage($"Невозможно сгенерировать QR для сторнированного заказа", PluginName);
+                    PluginContext.Log.Warn($"Order #{order.Number} ({order.Id}) not cheked. Order was storned earlier");
+                    return null;
+                }
                 foreach (var payment in order.Payments.Where(x => x.Status != PaymentStatus.Deleted))
                 {
-                    // часто попадались случаи, когда сторнированный заказ по какой-то причине сгенерировал еще одну накладную с QR,
-                    // по которому нельзя отследить информацию о заказе, данный код это исправляет
-                    if (StornedOrders.Contains(orderId))
-                    {
-                        PluginContext.Operations.AddWarningMessage($"Невозможно сгенерировать QR для сторнированного заказа", PluginName);
-                        PluginContext.Log.Warn($"Order #{order.Number} ({order.Id}) not cheked. Order was storned earlier");
-                        return null;
-                    }
                     // Without RemovePrepays any non-deleted payment with a positive sum blocks the
                     // QR, since it could not be removed to leave the amount due.
                     if (!RemovePrepays && payment.Sum > 0)
@@ -406,6 +406,7 @@ namespace Resto.Front.Plugin.TalsaVan
                 // Waits five seconds so that payments made during closing are visible before
                 // deciding whether the order was paid through the registered type.
                 Thread.Sleep(5000);
+                order = PluginContext.Operations.GetOrderById(order.Id);
                 PluginContext.Log.Info($"Order {order.Number} ('{order.Id}') was closed");
 
                 // This assumes TalsaVanPaymentType is set. Start assigns it on the main terminal.
@@ -579,6 +580,8 @@ namespace Resto.Front.Plugin.TalsaVan
 
         public void Dispose()
         {
+            AppDomain.CurrentDomain.UnhandledException -= CurrentDomain_UnhandledException;
+            TaskScheduler.UnobservedTaskException -= TaskScheduler_UnobservedTaskException;
             foreach (var subscription in _subscriptions) subscription.Dispose();
         }
     }

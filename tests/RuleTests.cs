@@ -2,11 +2,15 @@ using System;
 using System.Collections.Specialized;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Resto.Front.Api;
 using Resto.Front.Api.Data.Brd;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Payments;
 using Resto.Front.Plugin.TalsaVan;
+using Resto.Front.Plugin.TalsaVan.Models;
+using Resto.Front.Plugin.TalsaVan.Models.TalsaVan;
+using Resto.Front.Plugin.TalsaVan.Models.TalsaVan.DTOs;
 using Resto.Front.Plugin.TalsaVan.Models.Transport.DTOs;
 using TalsaVan.Services;
 using Xunit;
@@ -66,6 +70,8 @@ namespace TalsaVan.Tests
             var storned = _f.NewOrder();
             _f.Front.AddPaymentItem(10, null, _f.Cash, storned, _f.Credentials);
             TalsaVanPlugin.StornedOrders.Add(storned.Id);
+            var stornedWithoutPayments = _f.NewOrder();
+            TalsaVanPlugin.StornedOrders.Add(stornedWithoutPayments.Id);
             var processed = _f.NewOrder();
             ((PaymentItem)_f.Front.AddPaymentItem(10, null, _f.Cash, processed, _f.Credentials)).Status = PaymentStatus.Processed;
             var prepay = _f.NewOrder();
@@ -75,10 +81,11 @@ namespace TalsaVan.Tests
             var hall = _f.NewOrder(_f.Hall);
             try
             {
-                Assert.All(new[] { storned, processed, prepay, untyped, hall }, order => Assert.Null(_f.PrintQr(order)));
+                Assert.All(new[] { storned, stornedWithoutPayments, processed, prepay, untyped, hall }, order => Assert.Null(_f.PrintQr(order)));
 
                 Assert.Equal(new[]
                 {
+                    "Невозможно сгенерировать QR для сторнированного заказа",
                     "Невозможно сгенерировать QR для сторнированного заказа",
                     $"В заказе #{processed.Number} присутсвуют проведенные платежи\nQR-код на оплату не будет сгенерирован",
                     $"В заказе #{prepay.Number} присутсвуют проведенные платежи\nQR-код на оплату не будет сгенерирован",
@@ -91,6 +98,7 @@ namespace TalsaVan.Tests
             finally
             {
                 TalsaVanPlugin.StornedOrders.Remove(storned.Id);
+                TalsaVanPlugin.StornedOrders.Remove(stornedWithoutPayments.Id);
             }
         }
 
@@ -281,11 +289,14 @@ namespace TalsaVan.Tests
             PluginFixture.WaitUntil(() => _f.StoredData(order) != null, "the invoice is stored");
             var mark = _f.Front.Messages.Count;
             _f.Front.OrderOnScreen = order.Id;
+            var inUse = ("Error", $"Не могу добавить внешний платеж TalsaVan, необходимо выйти из-за заказа {order.Number}");
             try
             {
                 _f.GuestOpens(qr);
-                PluginFixture.WaitUntil(() => _f.MessagesSince(mark).Contains(("Error",
-                    $"Не могу добавить внешний платеж TalsaVan, необходимо выйти из-за заказа {order.Number}")), "the in-use message");
+                PluginFixture.WaitUntil(() => _f.MessagesSince(mark).Contains(inUse), "the in-use message");
+                // The retry waits 3 s; the ticks between it, a second apart, don't start.
+                Thread.Sleep(2000);
+                Assert.Single(_f.MessagesSince(mark), m => m == inUse);
                 Assert.Empty(order.Payments);
             }
             finally
@@ -294,6 +305,35 @@ namespace TalsaVan.Tests
             }
             PluginFixture.WaitUntil(() => order.Status == OrderStatus.Closed, "the order is closed");
             Assert.Equal(order.ResultSum, order.Payments.Where(p => p.Type.Id == _f.TalsaVanType.Id).Sum(p => p.Sum));
+        }
+
+        [Fact]
+        public void Dropped_data_of_order_open_on_another_terminal_waits_for_it_and_spares_order_on_screen()
+        {
+            var elsewhere = _f.NewOrder();
+            var onScreen = _f.NewOrder();
+            _f.PrintQr(elsewhere);
+            _f.PrintQr(onScreen);
+            PluginFixture.WaitUntil(() => _f.StoredData(elsewhere) != null && _f.StoredData(onScreen) != null, "the invoices are stored");
+            var mark = _f.Front.Messages.Count;
+            _f.Front.OrderOpenElsewhere = elsewhere.Id;
+            _f.Front.OrderOnScreen = onScreen.Id;
+            try
+            {
+                lock (_f.Services.SyncRoot) _f.LastInvoice(elsewhere).Expiry = DateTime.Now.AddMinutes(-1);
+                PluginFixture.WaitUntil(() => _f.MessagesSince(mark).Any(m => m.Text.StartsWith($"Счет на оплату заказа {elsewhere.Number} был отменен")),
+                    "the cancelled message");
+                Thread.Sleep(1000);
+                Assert.NotNull(_f.StoredData(elsewhere));
+                Assert.NotNull(_f.StoredData(onScreen));
+            }
+            finally
+            {
+                _f.Front.OrderOpenElsewhere = null;
+                _f.Front.OrderOnScreen = null;
+            }
+            PluginFixture.WaitUntil(() => _f.StoredData(elsewhere) == null, "the data is dropped once the order is free");
+            Assert.NotNull(_f.StoredData(onScreen));
         }
 
         [Fact]
@@ -306,10 +346,10 @@ namespace TalsaVan.Tests
             {
                 _f.GuestOpens(_f.PrintQr(order));
 
-                PluginFixture.WaitUntil(() => _f.MessagesSince(mark).Contains(("Warning",
-                    $"Не могу перевести заказ №{order.Number} в статус \"Доставлен\"\nПереведите заказ в статус \"Отправлен\"")), "the warning");
+                var warning = ("Warning", $"Не могу перевести заказ №{order.Number} в статус \"Доставлен\"\nПереведите заказ в статус \"Отправлен\"");
+                PluginFixture.WaitUntil(() => _f.MessagesSince(mark).Count(m => m == warning) >= 2, "the warning on two ticks");
                 Assert.NotNull(_f.StoredData(order));
-                Assert.DoesNotContain(_f.Services.CloseCommands, c => c.DeliveryId == order.DeliveryId && c.State == "Success");
+                Assert.DoesNotContain(_f.Services.CloseCommands, c => c.DeliveryId == order.DeliveryId);
 
                 order.DeliveryStatus = DeliveryStatus.OnWay;
                 PluginFixture.WaitUntil(() => order.DeliveryStatus == DeliveryStatus.Delivered, "the delivery is delivered");
@@ -320,6 +360,57 @@ namespace TalsaVan.Tests
                 PluginFixture.WaitUntil(() => _f.Services.CloseCommands.Any(c => c.DeliveryId == order.DeliveryId), "the close command");
                 PluginFixture.WaitUntil(() => order.Payments.Count == 1, "the payment is in place");
                 _f.Front.PayOrder(_f.Credentials, order);
+            }
+        }
+
+        [Fact]
+        public void Without_removePrepays_paid_delivery_kept_for_next_tick_is_recorded_once()
+        {
+            // RemovePrepays is read once per process, so this runs in a domain of its own.
+            var domain = AppDomain.CreateDomain("removePrepays off, main", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                domain.SetData("url", _f.Services.BaseUrl);
+                domain.DoCallBack(PayDeliveryChangedAfterBillWithoutRemovePrepays);
+
+                var (billed, recorded) = ((decimal, decimal))domain.GetData("result");
+                Assert.Equal(billed, recorded);
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        private static void PayDeliveryChangedAfterBillWithoutRemovePrepays()
+        {
+            var url = (string)AppDomain.CurrentDomain.GetData("url");
+            var settings = Settings.Default;
+            settings.removePrepays = false;
+            settings.TALSAVAN_LK_URL = url;
+            settings.TALSAVAN_LK_USER = "admin";
+            settings.TALSAVAN_LK_PASS = "secret";
+            settings.transportApiUrl = url;
+            settings.transportApiKey = PluginFixture.TransportKey;
+            settings.closeDeliveryOrder = true;
+            settings.handleAllOrdersTypes = true;
+            settings.requestsTimeOut = 1;
+            var front = new InMemoryFront();
+            front.AddUser("Cashier", settings.iikoUserPin, true);
+            var talsaVan = front.AddPaymentType("TalsaVan", true, "TalsaVan");
+            var order = front.CreateDeliveryOrder(new OrderType("Courier", Resto.Front.Api.Data.Organization.OrderServiceTypes.DeliveryByCourier),
+                "guest@example.org", "+70000000000", new Client { Name = "Ivan" }, DeliveryStatus.Waiting);
+            order.AddProduct("Pizza", 500);
+            using (new TalsaVanPlugin())
+            {
+                var qr = front.PrintBill(order.Id).Single().BeforeHeader;
+                var billed = order.ResultSum;
+                order.AddProduct("Juice", 100);
+                using (var guest = new System.Net.WebClient())
+                    guest.DownloadString(qr.Descendants("qrcode").Single().Value);
+                PluginFixture.WaitUntil(() => front.Messages.Count(m => m.Text.StartsWith($"Не могу перевести заказ №{order.Number}")) >= 3,
+                    "the warning on three ticks");
+                AppDomain.CurrentDomain.SetData("result", (billed, order.Payments.Where(p => p.Type.Id == talsaVan.Id).Sum(p => p.Sum)));
             }
         }
 
@@ -378,6 +469,32 @@ namespace TalsaVan.Tests
         }
 
         [Fact]
+        public void Refund_retry_after_error_that_finds_no_payment_number_asks_for_manual_refund_once()
+        {
+            var order = _f.PaidOrder();
+            var url = Settings.Default.TALSAVAN_LK_URL;
+            Settings.Default.TALSAVAN_LK_URL = url + "unavailable/";
+            _f.Front.QueuePopupAnswer(true, () =>
+            {
+                Settings.Default.TALSAVAN_LK_URL = url;
+                _f.Front.DeleteOrderExternalData("TalsaVan", order, _f.Credentials);
+            });
+            try
+            {
+                var storno = Task.Run(() => _f.Front.Storno(order.Id));
+                Assert.True(storno.Wait(TimeSpan.FromSeconds(30)), "the storno ends");
+                Assert.True(storno.Result);
+            }
+            finally
+            {
+                Settings.Default.TALSAVAN_LK_URL = url;
+            }
+
+            Assert.Single(_f.Front.Popups, p => p.StartsWith($"Ошибка при возврате оплаты по заказу({order.Number})."));
+            Assert.Contains(order.Id, TalsaVanPlugin.StornedOrders);
+        }
+
+        [Fact]
         public void Refund_without_stored_payment_number_asks_for_manual_refund()
         {
             var order = _f.NewOrder();
@@ -433,6 +550,25 @@ namespace TalsaVan.Tests
         }
 
         [Fact]
+        public void Transport_request_refused_again_after_new_token_goes_back_to_caller()
+        {
+            _f.Services.TransportTokenLifetime = TimeSpan.Zero;
+            try
+            {
+                var client = new TransportApiClient();
+
+                var close = Task.Run(() => client.CloseDeliveryOrderByID(Guid.NewGuid()));
+
+                Assert.True(close.Wait(TimeSpan.FromSeconds(20)), "the request ends");
+                Assert.Null(close.Result);
+            }
+            finally
+            {
+                _f.Services.TransportTokenLifetime = TimeSpan.FromHours(1);
+            }
+        }
+
+        [Fact]
         public void Transport_client_throws_for_unauthorized_login()
         {
             var otherKey = new StandInServices(PluginFixture.FreePort(), "admin", "secret", "other-key");
@@ -449,6 +585,33 @@ namespace TalsaVan.Tests
                 Settings.Default.transportApiUrl = _f.Services.BaseUrl;
                 otherKey.Dispose();
             }
+        }
+
+        #endregion
+
+        #region Payment service formats
+
+        [Fact]
+        public void Payment_form_keeps_client_data_with_quotes_inside_its_attributes()
+        {
+            var payment = new TalsaVanPayment();
+            payment.SetOrderParams(100, "O'Brien Ann", "17", "ann.o'brien@example.org", "+70000000000", "Оплата заказа #17",
+                "https://pay.example.org/form");
+
+            var form = payment.GetDefaultPaymentForm("sign", true);
+
+            Assert.Contains("name='clientid' value='O&#39;Brien Ann'", form);
+            Assert.Contains("name='client_email' value='ann.o&#39;brien@example.org'", form);
+        }
+
+        [Fact]
+        public void XML_invoices_reply_maps_each_invoice()
+        {
+            var reply = XmlSerializeHelper.DerializeResponse<InvoicesResponse>("<w3s.response><retval>0</retval><invoices><id>7</id>" +
+                "<status>paid</status><orderid>17</orderid><pay_amount>450.00</pay_amount><paymentid>9</paymentid></invoices></w3s.response>");
+
+            var invoice = reply.Invoices.Single();
+            Assert.Equal((7L, "paid", 17L, 450.00m, (long?)9), (invoice.InvoiceId, invoice.State, invoice.OrderId, invoice.Amount, invoice.PaymentId));
         }
 
         #endregion

@@ -38,7 +38,7 @@ namespace Resto.Front.Plugin.TalsaVan.Models
             }
 
             // The setting is in seconds; for example, 30 gives a 30000 ms interval. AutoReset
-            // makes the check repeat, and a slow tick can overlap the next one.
+            // makes the check repeat; a tick that starts while another still runs is skipped.
             _timer = new System.Timers.Timer(Resto.Front.Plugin.TalsaVan.Properties.Settings.Default.requestsTimeOut * 1000);
             _timer.Elapsed += OnTimedEvent;
             _timer.AutoReset = true;
@@ -49,6 +49,8 @@ namespace Resto.Front.Plugin.TalsaVan.Models
 
         private static void OnTimedEvent(Object source, ElapsedEventArgs e)
         {
+            if (_isWorking) { return; }
+            _isWorking = true;
             try
             {
                 var invoicesToCheck = OrderExternalDataHelper.GetOrdersToCheckList();
@@ -258,10 +260,10 @@ namespace Resto.Front.Plugin.TalsaVan.Models
                                 if (paymentItem != null)
                                 {
                                     // If the TalsaVan payment already equals the order result
-                                    // sum, nothing is changed. Otherwise the invoice amount is
-                                    // added on top: an existing 300 plus an invoice of 500 gives
-                                    // 800.
-                                    if(order.ResultSum == paymentItem.Sum)
+                                    // sum or this invoice's amount (recorded on an earlier tick),
+                                    // nothing is changed. Otherwise the invoice amount is added on
+                                    // top: an existing 300 plus an invoice of 500 gives 800.
+                                    if(order.ResultSum == paymentItem.Sum || paymentItem.Sum == orderSumToSaveInMoney)
                                     {
                                         PluginContext.Log.Info($"Payment \"{TalsaVanPlugin.TalsaVanPaymentType.Name}\" sum = order.ResultSum");
                                     }
@@ -374,7 +376,9 @@ namespace Resto.Front.Plugin.TalsaVan.Models
                             }
 
                             //Закрываем курьерский заказ через API-сервер
-                            if ((order is IDeliveryOrder) && order.OrderType.OrderServiceType == OrderServiceTypes.DeliveryByCourier && Resto.Front.Plugin.TalsaVan.Properties.Settings.Default.closeDeliveryOrder)
+                            // Only a delivery that has been sent (OnWay or later) is closed there.
+                            if ((order is IDeliveryOrder) && order.OrderType.OrderServiceType == OrderServiceTypes.DeliveryByCourier && Resto.Front.Plugin.TalsaVan.Properties.Settings.Default.closeDeliveryOrder
+                                && (order as IDeliveryOrder).DeliveryStatus >= Resto.Front.Api.Data.Brd.DeliveryStatus.OnWay)
                             {
                                 PluginContext.Log.Info("Closing order by apiTransport.");
                                 // _transportApiClient is created in StartTimer only when
@@ -470,6 +474,10 @@ namespace Resto.Front.Plugin.TalsaVan.Models
             catch (Exception ex)
             {
                 PluginContext.Log.Error($"{ex}");
+            }
+            finally
+            {
+                _isWorking = false;
             }
         }
 

@@ -148,14 +148,19 @@ namespace Resto.Front.Plugin.TalsaVan.Models
                 {
                     try
                     {
+                        // Only the order asked for is edited; another order on the screen is left
+                        // alone and the delete is tried again below.
+                        var deleted = false;
                         PluginContext.Operations.TryEditCurrentOrder(x =>
                         {
+                            if (x.Item1.Id != orderId) return;
                             x.Item2.DeleteOrderExternalData("TalsaVan", x.Item1,
                                 _credentials);
+                            deleted = true;
                             PluginContext.Log.Info(
                                 $"Данные TalsaVan для заказа {x.Item1.Number} ({x.Item1.Id}) удалены через TryEditCurrentOrder");
                         });
-                        break;
+                        if (deleted) break;
                     }
                     catch (Exception ex)
                     {

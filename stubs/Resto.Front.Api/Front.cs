@@ -76,6 +76,9 @@ namespace Resto.Front.Api
         /// <summary>The order open on the cashier's screen, or null.</summary>
         public Guid? OrderOnScreen { get; set; }
 
+        /// <summary>An order open on another terminal, in use for every change here, or null.</summary>
+        public Guid? OrderOpenElsewhere { get; set; }
+
         private readonly List<(string Kind, string Text)> _messages = new List<(string, string)>();
         private readonly List<(string Level, string Text)> _logLines = new List<(string, string)>();
         private readonly List<string> _popups = new List<string>();
@@ -404,7 +407,8 @@ namespace Resto.Front.Api
         /// <summary>
         /// Every change goes through here: a closed or deleted order can't be changed (its private
         /// external data aside), an order on the cashier's screen is in use except inside
-        /// TryEditCurrentOrder, and the change is announced once made.
+        /// TryEditCurrentOrder, one open on another terminal is in use, and the change is
+        /// announced once made.
         /// </summary>
         private void Change(IOrder orderRef, Action<Order> change, bool allowedWhenClosed = false)
         {
@@ -413,7 +417,7 @@ namespace Resto.Front.Api
             {
                 if (!allowedWhenClosed && (order.Status == OrderStatus.Closed || order.Status == OrderStatus.Deleted))
                     throw new InvalidOperationException($"Order {order.Number} is {order.Status} and can't be changed");
-                if (OrderOnScreen == order.Id && _orderInEdit != order.Id)
+                if ((OrderOnScreen == order.Id && _orderInEdit != order.Id) || OrderOpenElsewhere == order.Id)
                     throw new EntityAlreadyInUseException(InUseMessage);
                 change(order);
             }

@@ -60,8 +60,8 @@ namespace Resto.Front.Plugin.TalsaVan.Models.TalsaVan
                 PluginContext.Log.Info("Requesting IMS token from TalsaVan");
 
                 // Relative URL, resolved against BaseAddress set in ConfigureHttpClient, so that
-                // must run before any token request. The service id and user go in unescaped.
-                var requestUrl = $"/info/settings/service-token?service={_serviceId}&user={_username}";
+                // must run before any token request. The service id and user are escaped.
+                var requestUrl = $"/info/settings/service-token?service={Uri.EscapeDataString(_serviceId ?? "")}&user={Uri.EscapeDataString(_username ?? "")}";
 
                 // Выполняем запрос
                 var response = await SendBasicAuthRequest(HttpMethod.Get, requestUrl);
@@ -153,13 +153,17 @@ namespace Resto.Front.Plugin.TalsaVan.Models.TalsaVan
             {
                 // Absolute URL built by concatenation, so BaseAddress is ignored here; a null
                 // _imsUrl leaves just the endpoint, which then resolves against the main base URL.
-                var request = new HttpRequestMessage(method, _imsUrl + endpoint);
+                // A GET carries its data as the query string, which is how GetProductsAsync and
+                // SearchProductAsync pass limit, startFrom and name.
+                var query = data != null && method == HttpMethod.Get
+                    ? "?" + ConvertToKeyValuePairs(JObject.FromObject(data).ToObject<Dictionary<string, object>>())
+                    : "";
+                var request = new HttpRequestMessage(method, _imsUrl + endpoint + query);
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
 
-                if (data != null)
+                if (data != null && method != HttpMethod.Get)
                 {
-                    // Body is JSON even for GET, which is how GetProductsAsync and
-                    // SearchProductAsync pass limit, startFrom and name.
+                    // Other methods carry the data as a JSON body.
                     request.Content = new StringContent(
                         JsonConvert.SerializeObject(data), Encoding.UTF8, "application/json");
                 }
@@ -290,7 +294,7 @@ namespace Resto.Front.Plugin.TalsaVan.Models.TalsaVan
 
         public async Task<JToken> GetProductsAsync(int startFrom = 0, int limit = 100)
         {
-            // limit and startFrom travel in a JSON body of a GET, not in the query string.
+            // limit and startFrom travel in the query string of the GET.
             return await MakeImsRequestAsync(HttpMethod.Get, $"/products", new { limit, startFrom });
         }
 

@@ -484,13 +484,13 @@ namespace Resto.Front.Plugin.TalsaVan.Models.TalsaVan
             {
                 paymentForm = $@"
                     <h3>Сейчас Вы будете перенаправлены на страницу банка.</h3>
-                    <form name='pay_form' id='pay_form' action='{GetOrderParam("form_url")}' accept-charset='utf-8' method='post'>
+                    <form name='pay_form' id='pay_form' action='{WebUtility.HtmlEncode(GetOrderParam("form_url"))}' accept-charset='utf-8' method='post'>
                     <input type='hidden' name='sum' value='{OrderTotal.ToString(CultureInfo.InvariantCulture)}'/>
-                    <input type='hidden' name='orderid' value='{GetOrderParam("orderid")}'/>
-                    <input type='hidden' name='clientid' value='{GetOrderParam("clientid")}'/>
-                    <input type='hidden' name='client_email' value='{GetOrderParam("client_email")}'/>
-                    <input type='hidden' name='client_phone' value='{GetOrderParam("client_phone")}'/>
-                    <input type='hidden' name='service_name' value='{GetOrderParam("service_name")}'/>
+                    <input type='hidden' name='orderid' value='{WebUtility.HtmlEncode(GetOrderParam("orderid"))}'/>
+                    <input type='hidden' name='clientid' value='{WebUtility.HtmlEncode(GetOrderParam("clientid"))}'/>
+                    <input type='hidden' name='client_email' value='{WebUtility.HtmlEncode(GetOrderParam("client_email"))}'/>
+                    <input type='hidden' name='client_phone' value='{WebUtility.HtmlEncode(GetOrderParam("client_phone"))}'/>
+                    <input type='hidden' name='service_name' value='{WebUtility.HtmlEncode(GetOrderParam("service_name"))}'/>
                     <input type='hidden' name='cart' value='{WebUtility.HtmlEncode(GetFiscalCartEncoded())}' />
                     <input type='hidden' name='sign' value='{paymentFormSign}'/>
                     <input type='hidden' name='lang' value='{GetCurrentLang()}'/>

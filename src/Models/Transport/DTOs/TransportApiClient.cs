@@ -13,7 +13,7 @@ using Resto.Front.Plugin.TalsaVan.Properties;
 namespace Resto.Front.Plugin.TalsaVan.Models.Transport.DTOs
 {
     /// <summary>
-    /// Gets a bearer token on construction and renews it when a request returns 401.
+    /// Gets a bearer token on construction and renews it once when a request returns 401.
     /// </summary>
     public class TransportApiClient
     {
@@ -33,7 +33,7 @@ namespace Resto.Front.Plugin.TalsaVan.Models.Transport.DTOs
             GetToken();
         }
 
-        private async Task<KeyValuePair<System.Net.HttpStatusCode, string>> Request<T>(string url, T requestObject)
+        private async Task<KeyValuePair<System.Net.HttpStatusCode, string>> Request<T>(string url, T requestObject, bool tokenRenewed = false)
         {
             var requestObjectString = JsonConvert.SerializeObject(requestObject, Formatting.Indented);
             var content = new StringContent(requestObjectString, System.Text.Encoding.UTF8, "application/json");
@@ -59,10 +59,15 @@ namespace Resto.Front.Plugin.TalsaVan.Models.Transport.DTOs
             if (responseString.Contains($"Login {ApiKey} is not authorized."))
                 throw new Exception($"Login {ApiKey} is not authorized.");
 
-            // After a new token the same request is sent again; each further 401 repeats this.
+            // A 401 to the token request itself, or to a request already sent again with a new
+            // token, goes back to the caller.
+            if (url.Contains("access_token") || tokenRenewed)
+                return new KeyValuePair<System.Net.HttpStatusCode, string>(response.StatusCode, responseString);
+
+            // After a new token the same request is sent again, once.
             GetToken();
 
-            return await Request(url, requestObject);
+            return await Request(url, requestObject, true);
         }
 
         private void GetToken()
