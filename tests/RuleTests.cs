@@ -294,7 +294,7 @@ namespace TalsaVan.Tests
             {
                 _f.GuestOpens(qr);
                 PluginFixture.WaitUntil(() => _f.MessagesSince(mark).Contains(inUse), "the in-use message");
-                // The retry waits 3 s; the ticks between it, a second apart, don't start.
+                // Ticks come a second apart; none starts while this one waits 3 s to retry.
                 Thread.Sleep(2000);
                 Assert.Single(_f.MessagesSince(mark), m => m == inUse);
                 Assert.Empty(order.Payments);
