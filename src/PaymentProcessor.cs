@@ -83,7 +83,7 @@ namespace Resto.Front.Plugin.TalsaVan
         {
             // Nullable because ShowYesNoCancelPopup returns null for "Cancel", true for "Yes" and
             // false for "No". The outer loop repeats only on true.
-            bool? repeate = false;
+            bool? repeat = false;
             do
             {
                 try
@@ -104,7 +104,7 @@ namespace Resto.Front.Plugin.TalsaVan
                     PluginContext.Log.Info($"Returning: sum {resultSum}, payment {paymentNum}, order {order.Number}");
                     // Reset so that a "Yes" from an earlier exception does not repeat the outer
                     // loop once the inner loop has finished or the branch below has continued.
-                    repeate = false;
+                    repeat = false;
                     // A zero payment number means no provider payment is stored. "continue" jumps
                     // to the outer condition, which is false here, so the loop ends and the order
                     // still reaches StornedOrders.
@@ -119,17 +119,17 @@ namespace Resto.Front.Plugin.TalsaVan
                         if (TalsaVanPlugin.TalsaVanClient.RefundOrderPayment(paymentNum, resultSum, sum, out paymentStatus, out paymentStatusError))
                         {
                             PluginContext.Log.Info($"Payment returned successfully ({order.Number})");
-                            repeate = false;
+                            repeat = false;
                             break;
                         }
                         else if (paymentStatus != "success")
                         {
-                            repeate = viewManager.ShowYesNoCancelPopup("TalsaVan", $"Ошибка при возврате оплаты по заказу {order.Number}. Cтатус операции: {paymentStatus}. " +
+                            repeat = viewManager.ShowYesNoCancelPopup("TalsaVan", $"Ошибка при возврате оплаты по заказу {order.Number}. Cтатус операции: {paymentStatus}. " +
                                 $"Текст ошибки: {paymentStatusError}. Повторить попытку?\n" +
                                 $"\"Да\" - повторить попытку вернуть оплату через TalsaVan;\n" +
                                 $"\"Нет\" - произвести возврат только в iiko;\n" +
                                 $"\"Отмена\" - отменить операцию возврата;");
-                            if (repeate == null)
+                            if (repeat == null)
                             {
                                 PluginContext.Log.Warn($"Order ({order.Number}) payment is not returned.");
                                 // This exception is caught by the catch below, which matches it by
@@ -137,7 +137,7 @@ namespace Resto.Front.Plugin.TalsaVan
                                 // breaks cancellation.
                                 throw new OperationCanceledException("Операция отменена");
                             }
-                            if (repeate.Value)
+                            if (repeat.Value)
                             {
                                 // Forcing this status is what makes the inner loop call the refund
                                 // again. A "Yes" here retries only the refund call, not the order
@@ -148,7 +148,7 @@ namespace Resto.Front.Plugin.TalsaVan
                             {
                                 viewManager.ShowOkPopup("TalsaVan", "Возврат средств через TalsaVan отменен. Необходимо вручную произвести возврат средств в личном кабинете TalsaVan.");
                                 PluginContext.Log.Warn($"Order ({order.Number}) returned only in IIKO.");
-                                // Leaves the inner loop. "repeate" is false, so the outer loop
+                                // Leaves the inner loop. "repeat" is false, so the outer loop
                                 // ends too and the order is recorded in StornedOrders.
                                 break;
                             }
@@ -164,20 +164,20 @@ namespace Resto.Front.Plugin.TalsaVan
                     {
                         throw new OperationCanceledException("Операция отменена");
                     }
-                    repeate = viewManager.ShowYesNoCancelPopup("TalsaVan", $"Ошибка при возврате оплаты по заказу: {e.Message}. Повторить попытку?\n" +
+                    repeat = viewManager.ShowYesNoCancelPopup("TalsaVan", $"Ошибка при возврате оплаты по заказу: {e.Message}. Повторить попытку?\n" +
                          $"\"Да\" - повторить попытку вернуть оплату через TalsaVan;\n" +
                          $"\"Нет\" - произвести возврат только в iiko;\n" +
                          $"\"Отмена\" - отменить операцию возврата;");
-                    if (repeate == null)
+                    if (repeat == null)
                     {
                         PluginContext.Log.Warn($"Order payment is not returned.\n{e}");
                         throw new OperationCanceledException("Операция отменена");
                     }
-                    else if (repeate.Value)
+                    else if (repeat.Value)
                     {
                         // Keeps the outer loop running, so the order and payment data are fetched
                         // again on the next pass.
-                        repeate = true;
+                        repeat = true;
                     }
                     else
                     {
@@ -187,7 +187,7 @@ namespace Resto.Front.Plugin.TalsaVan
                     }
                 }
             }
-            while (repeate ?? false);
+            while (repeat ?? false);
             // Reached on success, on "No", on a zero payment number and on a refund that failed
             // with status "success". Cancel and a missing order leave before this line.
             TalsaVanPlugin.StornedOrders.Add(orderId);

@@ -84,14 +84,14 @@ namespace Resto.Front.Plugin.TalsaVan
                 }
 
                 var paymentTypes = PluginContext.Operations.GetPaymentTypes();
-                string cards = String.Join("\n", paymentTypes.Select(x => $"{x.Id} - {x.Name}"));
-                PluginContext.Log.Info("======= PaymentTypes =======\n" + cards);
+                string paymentTypesList = String.Join("\n", paymentTypes.Select(x => $"{x.Id} - {x.Name}"));
+                PluginContext.Log.Info("======= PaymentTypes =======\n" + paymentTypesList);
 
-                foreach (var paymentTypeIdstring in Properties.Settings.Default.forcedPaymentsTypesIds)
+                foreach (var paymentTypeIdString in Properties.Settings.Default.forcedPaymentsTypesIds)
                 {
                     try
                     {
-                        var paymentTypeId = Guid.Parse(paymentTypeIdstring);
+                        var paymentTypeId = Guid.Parse(paymentTypeIdString);
                         // An empty GUID in the settings is skipped silently. An unparsable id or
                         // an id with no matching payment type is reported and skipped.
                         if (paymentTypeId == Guid.Empty) continue;
@@ -104,7 +104,7 @@ namespace Resto.Front.Plugin.TalsaVan
                     }
                     catch(Exception ex)
                     {
-                        PluginContext.Operations.AddErrorMessage("Ошибка при попытке проверить тип оплаты по Id(" + paymentTypeIdstring + ").\n" + ex.Message, PluginName);
+                        PluginContext.Operations.AddErrorMessage("Ошибка при попытке проверить тип оплаты по Id(" + paymentTypeIdString + ").\n" + ex.Message, PluginName);
                         PluginContext.Log.Error($"{ex}");
                     }
                 }
@@ -436,7 +436,7 @@ namespace Resto.Front.Plugin.TalsaVan
                 PluginContext.Log.Info($"======= Is {(_isMainTerminal ? "" : "NOT ")}Main Terminal =======");
                 // отладочная информация
                 var openOrders = PluginContext.Operations.GetOrders(false, false);
-                var cards = $"Open orders:";
+                var openOrdersList = $"Open orders:";
                 int i = 0;
                 if (openOrders != null && openOrders.Count() > 0)
                 {
@@ -445,19 +445,19 @@ namespace Resto.Front.Plugin.TalsaVan
                         try
                         {
                             ++i;
-                            string tita = order is IDeliveryOrder ? "Delivery order " : "Table order ";
-                            var number = order is IDeliveryOrder ? "(" + (order as IDeliveryOrder).DeliveryId.ToString() + ")" : "";
+                            string orderKind = order is IDeliveryOrder ? "Delivery order " : "Table order ";
+                            var deliveryNumber = order is IDeliveryOrder ? "(" + (order as IDeliveryOrder).DeliveryId.ToString() + ")" : "";
 
-                            cards += $"\n{i}.{tita}" +
-                                     $"#{order?.Number} ({order?.Id})" +
-                                     $"{number} - status \"{order?.Status}\", type \"{order?.OrderType?.Name}\" ({order?.OrderType?.OrderServiceType})";
+                            openOrdersList += $"\n{i}.{orderKind}" +
+                                              $"#{order?.Number} ({order?.Id})" +
+                                              $"{deliveryNumber} - status \"{order?.Status}\", type \"{order?.OrderType?.Name}\" ({order?.OrderType?.OrderServiceType})";
                         }
                         catch (Exception ex)
                         {
                             PluginContext.Log.Error($"{ex}");
                         }
                     }
-                    PluginContext.Log.Info(cards);
+                    PluginContext.Log.Info(openOrdersList);
                 }
                 else
                 {

@@ -294,37 +294,37 @@ namespace Resto.Front.Plugin.TalsaVan.Models
                             // The order is reloaded so the checks below see the payments added
                             // above.
                             order = PluginContext.Operations.GetOrderById(orderId);
-                            var orderD = order as IDeliveryOrder;
+                            var deliveryOrder = order as IDeliveryOrder;
 
                             // Only courier deliveries are moved to delivered, and only when
                             // closing delivery orders is enabled; every other order is paid or
                             // announced in the else branch.
-                            if (orderD != null && order.OrderType.OrderServiceType == Resto.Front.Api.Data.Organization.OrderServiceTypes.DeliveryByCourier && Resto.Front.Plugin.TalsaVan.Properties.Settings.Default.closeDeliveryOrder)
+                            if (deliveryOrder != null && order.OrderType.OrderServiceType == Resto.Front.Api.Data.Organization.OrderServiceTypes.DeliveryByCourier && Resto.Front.Plugin.TalsaVan.Properties.Settings.Default.closeDeliveryOrder)
                             {
                                 // Delivered can be set only from OnWay. Before that the user is
                                 // warned and the tracking data is kept, so the next tick tries
                                 // again.
-                                if (orderD.DeliveryStatus < Resto.Front.Api.Data.Brd.DeliveryStatus.OnWay)
+                                if (deliveryOrder.DeliveryStatus < Resto.Front.Api.Data.Brd.DeliveryStatus.OnWay)
                                 {
                                     PluginContext.Operations.AddWarningMessage($"Не могу перевести заказ №{order.Number} в статус \"Доставлен\"\nПереведите заказ в статус \"Отправлен\"", "TalsaVan");
                                 }
-                                else if (orderD.DeliveryStatus == Resto.Front.Api.Data.Brd.DeliveryStatus.OnWay)  // если заказ в пути - изменим статус на доставлен 
+                                else if (deliveryOrder.DeliveryStatus == Resto.Front.Api.Data.Brd.DeliveryStatus.OnWay)  // если заказ в пути - изменим статус на доставлен 
                                 {
 
                                     var editSession = PluginContext.Operations.CreateEditSession();
 
-                                    editSession.SetDeliveryDelivered(orderD);
-                                    editSession.ChangeDeliveryActualDeliverTime(DateTime.Now.ToLocalTime(), orderD);
+                                    editSession.SetDeliveryDelivered(deliveryOrder);
+                                    editSession.ChangeDeliveryActualDeliverTime(DateTime.Now.ToLocalTime(), deliveryOrder);
 
                                     PluginContext.Operations.SubmitChanges(_credentials, editSession);
 
                                     PluginContext.Log.Info($"Order responseTransaction changed to delivered");
                                 }
-                                else if (orderD.DeliveryStatus > Resto.Front.Api.Data.Brd.DeliveryStatus.Delivered)
+                                else if (deliveryOrder.DeliveryStatus > Resto.Front.Api.Data.Brd.DeliveryStatus.Delivered)
                                 {
                                     PluginContext.Operations.AddWarningMessage($"Не могу перевести заказ №{order.Number} в статус \"Доставлен\".\nЗаказ закрыт или отменен", "TalsaVan");
 
-                                    PluginContext.Log.Info($"Deleting order #{orderNumber} external data. Order status = {orderD.DeliveryStatus}");
+                                    PluginContext.Log.Info($"Deleting order #{orderNumber} external data. Order status = {deliveryOrder.DeliveryStatus}");
                                     OrderExternalDataHelper.DeleteOrderInfo(orderId);
                                 }
                             }

@@ -21,12 +21,12 @@ namespace Resto.Front.Plugin.TalsaVan.Models.TalsaVan
     public class TalsaVanApiClient
     {
         private readonly bool _transferCart;
-        private readonly TalsaVanApiService _TalsaVanService;
+        private readonly TalsaVanApiService _talsaVanService;
         public TalsaVanApiClient()
         {
             // Connection settings are read once here, so changes to the settings take effect only
             // after a new client is created.
-            _TalsaVanService = new TalsaVanApiService(Settings.Default.TALSAVAN_LK_URL,
+            _talsaVanService = new TalsaVanApiService(Settings.Default.TALSAVAN_LK_URL,
                                                             Settings.Default.TALSAVAN_LK_USER,
                                                             Settings.Default.TALSAVAN_LK_PASS,
                                                             null,
@@ -42,7 +42,7 @@ namespace Resto.Front.Plugin.TalsaVan.Models.TalsaVan
         {
             try
             {
-                var result = _TalsaVanService.MakeRequestAsync(HttpMethod.Get, pkInvoiceLink, requestData).GetAwaiter().GetResult();
+                var result = _talsaVanService.MakeRequestAsync(HttpMethod.Get, pkInvoiceLink, requestData).GetAwaiter().GetResult();
 
                 // The response is parsed again from its text, so the caller gets a separate copy.
                 if (result.Type == JTokenType.Object && ((JObject)result).ContainsKey("payment_id"))
@@ -56,9 +56,9 @@ namespace Resto.Front.Plugin.TalsaVan.Models.TalsaVan
             }
             catch (JsonReaderException ex)
             {
-                var messangError = $"Error creating QR: {ex.Message}";
-                PluginContext.Log.Error(messangError);
-                throw new Exception(messangError);
+                var messageError = $"Error creating QR: {ex.Message}";
+                PluginContext.Log.Error(messageError);
+                throw new Exception(messageError);
             }
             
         }
@@ -230,20 +230,20 @@ namespace Resto.Front.Plugin.TalsaVan.Models.TalsaVan
                     pk_client_email = deliveryOrder?.Email ?? string.Empty;
                     pk_client_phone = deliveryOrder?.Phone ?? string.Empty;
                     var name = deliveryOrder.Client?.Name ?? string.Empty;
-                    var Surname = deliveryOrder.Client?.Surname ?? string.Empty;
+                    var surname = deliveryOrder.Client?.Surname ?? string.Empty;
                     // Trim removes the separating space when one of the parts is missing, so a
                     // client with only a surname gives "Surname" and not "Surname ".
-                    clientId = $"{Surname} {name}".Trim();
+                    clientId = $"{surname} {name}".Trim();
                     break;
                 default:
                     // This scans every reserve on the terminal for the one whose order matches
                     // this order's id.
-                    var reserv = PluginContext.Operations.GetReserves().FirstOrDefault(r => r.Order != null && r.Order.Id == orderById.Id);
-                    if (reserv != null)
+                    var reserve = PluginContext.Operations.GetReserves().FirstOrDefault(r => r.Order != null && r.Order.Id == orderById.Id);
+                    if (reserve != null)
                     {
-                        var name2 = reserv.Client?.Name ?? string.Empty;
-                        var Surname2 = reserv.Client?.Surname ?? string.Empty;
-                        clientId = $"{Surname2} {name2}".Trim();
+                        var name2 = reserve.Client?.Name ?? string.Empty;
+                        var surname2 = reserve.Client?.Surname ?? string.Empty;
+                        clientId = $"{surname2} {name2}".Trim();
                     }
                     break;
             }
@@ -261,7 +261,7 @@ namespace Resto.Front.Plugin.TalsaVan.Models.TalsaVan
 
             try
             {
-                var result = _TalsaVanService.CreateInvoiceAsync(invoiceData).GetAwaiter().GetResult();
+                var result = _talsaVanService.CreateInvoiceAsync(invoiceData).GetAwaiter().GetResult();
 
                 if (result.Type == JTokenType.Object && ((JObject)result).ContainsKey("invoice_id"))
                 {
@@ -275,9 +275,9 @@ namespace Resto.Front.Plugin.TalsaVan.Models.TalsaVan
             }
             catch (JsonReaderException ex)
             {
-                var messangError = $"Error creating invoice: {ex.Message}";
-                PluginContext.Log.Error(messangError);
-                throw new Exception(messangError);
+                var messageError = $"Error creating invoice: {ex.Message}";
+                PluginContext.Log.Error(messageError);
+                throw new Exception(messageError);
             }
 
         }
@@ -335,7 +335,7 @@ namespace Resto.Front.Plugin.TalsaVan.Models.TalsaVan
                 dataToParameters["cart"] = refundCart;
             }
 
-            JToken result = await _TalsaVanService.MakeRequestAsync(HttpMethod.Post, Settings.Default.TALSAVAN_LK_URL.AddSuffixInTalsaVanURL(Settings.Default.TALSAVAN_VERSION)["refund_suffix"], dataToParameters);
+            JToken result = await _talsaVanService.MakeRequestAsync(HttpMethod.Post, Settings.Default.TALSAVAN_LK_URL.AddSuffixInTalsaVanURL(Settings.Default.TALSAVAN_VERSION)["refund_suffix"], dataToParameters);
 
             if (result.Type == JTokenType.Object && ((JObject)result).ContainsKey("result"))
             {
@@ -359,7 +359,7 @@ namespace Resto.Front.Plugin.TalsaVan.Models.TalsaVan
             {
 
                 var result =
-                    await _TalsaVanService.CheckStatusInvoiceAsync(invoiceId);
+                    await _talsaVanService.CheckStatusInvoiceAsync(invoiceId);
 
                 if (result.Type == JTokenType.Object && ((JObject)result).ContainsKey("id"))
                 {
