@@ -607,7 +607,7 @@ namespace TalsaVan.Tests
         [Fact]
         public void XML_invoices_reply_maps_each_invoice()
         {
-            var reply = XmlSerializeHelper.DerializeResponse<InvoicesResponse>("<w3s.response><retval>0</retval><invoices><id>7</id>" +
+            var reply = XmlSerializeHelper.DeserializeResponse<InvoicesResponse>("<w3s.response><retval>0</retval><invoices><id>7</id>" +
                 "<status>paid</status><orderid>17</orderid><pay_amount>450.00</pay_amount><paymentid>9</paymentid></invoices></w3s.response>");
 
             var invoice = reply.Invoices.Single();

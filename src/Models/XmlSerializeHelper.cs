@@ -51,7 +51,7 @@ namespace Resto.Front.Plugin.TalsaVan.Models
         /// Throws InvalidOperationException when the XML does not match the root element declared
         /// on T.
         /// </summary>
-        public static T DerializeResponse<T>(string rawResponse)
+        public static T DeserializeResponse<T>(string rawResponse)
         {
             using (var sr = new StringReader(rawResponse))
             {

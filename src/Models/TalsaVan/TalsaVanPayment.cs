@@ -17,7 +17,7 @@ namespace Resto.Front.Plugin.TalsaVan.Models.TalsaVan
         private List<Dictionary<string, object>> _fiscalCart = new List<Dictionary<string, object>>();
         private int _deliveryIndex = -1;
         private int _singleItemIndex = -1;
-        private int _moreThenOneItemIndex = -1;
+        private int _moreThanOneItemIndex = -1;
         private Dictionary<string, string> _orderParams = new Dictionary<string, string>();
         private decimal _orderTotal;
         private List<object> _discounts = new List<object>();
@@ -75,11 +75,11 @@ namespace Resto.Front.Plugin.TalsaVan.Models.TalsaVan
             private set { _singleItemIndex = value; }
         }
 
-        // Property to access the MoreThenOneItemIndex
-        public int MoreThenOneItemIndex
+        // Property to access the MoreThanOneItemIndex
+        public int MoreThanOneItemIndex
         {
-            get { return _moreThenOneItemIndex; }
-            private set { _moreThenOneItemIndex = value; }
+            get { return _moreThanOneItemIndex; }
+            private set { _moreThanOneItemIndex = value; }
         }
 
         // Property to access the OrderParams
@@ -235,11 +235,11 @@ namespace Resto.Front.Plugin.TalsaVan.Models.TalsaVan
                     {
                         CorrectPriceOfCartItem(corrPriceToAdd, SingleItemIndex);
                     }
-                    else if (MoreThenOneItemIndex >= 0)
+                    else if (MoreThanOneItemIndex >= 0)
                     {
                         // Splitting one unit off lets the correction apply to a quantity-1 line.
                         // Added to a quantity-3 line, it would change the sum three times over.
-                        SplitCartItem(MoreThenOneItemIndex);
+                        SplitCartItem(MoreThanOneItemIndex);
                         CorrectPriceOfCartItem(corrPriceToAdd, FiscalCart.Count - 1);
                     }
                     else

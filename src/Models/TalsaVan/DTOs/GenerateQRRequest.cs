@@ -16,7 +16,7 @@ namespace Resto.Front.Plugin.TalsaVan.Models.TalsaVan.DTOs
         [XmlElement(ElementName = "posid")]
         public string Posid { get; set; }
         [XmlElement(ElementName = "generate_qr_code")]
-        public GenerateQrCode GenerateQrCodeR { get; set; }
+        public GenerateQrCode GenerateQrCode { get; set; }
 
         public GenerateQRRequest()
         {
@@ -30,7 +30,7 @@ namespace Resto.Front.Plugin.TalsaVan.Models.TalsaVan.DTOs
             Reqn = reqn;
             Sign = sign;
             Posid = terminalId;
-            GenerateQrCodeR = new GenerateQrCode(orderNumber, sum);
+            GenerateQrCode = new GenerateQrCode(orderNumber, sum);
         }
     }
 }

@@ -21,11 +21,11 @@ namespace Resto.Front.Plugin.TalsaVan.Models.Transport.DTOs
         public static readonly Guid OrganizationId = Settings.Default.transportOrganisationId;
 
         private string _token;
-        private readonly HttpClient webClient;
+        private readonly HttpClient _httpClient;
 
         public TransportApiClient()
         {
-            webClient = new HttpClient
+            _httpClient = new HttpClient
             {
                 BaseAddress = new Uri(Settings.Default.transportApiUrl)
             };
@@ -40,10 +40,10 @@ namespace Resto.Front.Plugin.TalsaVan.Models.Transport.DTOs
 
             // The token request itself is sent without adding the bearer header.
             if (!url.Contains("access_token"))
-                webClient.DefaultRequestHeaders.Authorization =
+                _httpClient.DefaultRequestHeaders.Authorization =
                     new AuthenticationHeaderValue("Bearer", _token);
 
-            var response = await webClient.PostAsync(url, content);
+            var response = await _httpClient.PostAsync(url, content);
 
             if (!url.Contains("access_token"))
                 PluginContext.Log.Info(requestObjectString ?? "");
@@ -104,8 +104,8 @@ namespace Resto.Front.Plugin.TalsaVan.Models.Transport.DTOs
         /// </summary>
         public Response CloseDeliveryOrderByID(Guid orderId)
         {
-            var requestOrderStatus = new CloseOrderRequest(OrganizationId, orderId);
-            var response = Request("/api/1/deliveries/close", requestOrderStatus).Result;
+            var requestCloseOrder = new CloseOrderRequest(OrganizationId, orderId);
+            var response = Request("/api/1/deliveries/close", requestCloseOrder).Result;
 
             if (response.Key == System.Net.HttpStatusCode.OK)
                 return JsonConvert.DeserializeObject<Response>(response.Value);
