@@ -261,7 +261,7 @@ namespace Resto.Front.Plugin.TalsaVan
                                 // make Substring throw here.
                                 if (invoiceNumber.Substring(0, 2) == "55")
                                 {
-                                    invoiceNumberPrefix = ((Int32.Parse(invoiceNumber.Substring(0, 4))+1)).ToString();
+                                    invoiceNumberPrefix = (Int32.Parse(invoiceNumber.Substring(0, 4)) + 1).ToString();
                                     invoiceNumber = invoiceNumber.Substring(4);
                                 }
                                 orderToCheck.InvoiceNumber = Int64.Parse(invoiceNumberPrefix + invoiceNumber);

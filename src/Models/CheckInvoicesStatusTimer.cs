@@ -179,10 +179,9 @@ namespace Resto.Front.Plugin.TalsaVan.Models
                             // sum the service reports is what gets recorded.
                             var orderSumToSaveInMoney = invoice.Amount;
 
-                            var orderPayments = order.Payments;
                             // Payments of the forced payment types are always kept; only the
                             // remaining payments are candidates for removal.
-                            var orderPaymentsWithoutForcedPaymentTypes = orderPayments?
+                            var orderPaymentsWithoutForcedPaymentTypes = order.Payments?
                                 .Where(x => 
                                     !TalsaVanPlugin.ForcedPaymentTypesIds.Contains(x.Type.Id))
                                 .ToList();

@@ -55,8 +55,7 @@ namespace Resto.Front.Plugin.TalsaVan.Models
         {
             using (var sr = new StringReader(rawResponse))
             {
-                var response = (T)new XmlSerializer(typeof(T)).Deserialize(sr);
-                return response;
+                return (T)new XmlSerializer(typeof(T)).Deserialize(sr);
             }
         }
     }

@@ -35,8 +35,7 @@ namespace Resto.Front.Plugin.TalsaVan.Models.TalsaVan.DTOs
             Orderid = orderNumber;
             Amount = sum;
             Ptype = "sbp";
-            var dt = DateTime.Now;
-            dt = dt.AddHours(5);
+            var dt = DateTime.Now.AddHours(5);
             // Example: 14:30:00 becomes "20240102 19:30:00" for an order created on that date;
             // past midnight the date rolls over.
             Dateexp = dt.ToString("yyyyMMdd HH:mm:ss");
