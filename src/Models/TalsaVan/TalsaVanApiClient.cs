@@ -218,8 +218,8 @@ namespace Resto.Front.Plugin.TalsaVan.Models.TalsaVan
             }
 
             data["service_name"] = $"Оплата заказа #{orderById.Number}";
-            string pk_client_email = string.Empty;
-            string pk_client_phone = string.Empty;
+            string clientEmail = string.Empty;
+            string clientPhone = string.Empty;
             string clientId = string.Empty;
             switch (orderById)
             {
@@ -227,8 +227,8 @@ namespace Resto.Front.Plugin.TalsaVan.Models.TalsaVan
                 // guest's name is looked up, through a reservation linked to the order, and email
                 // and phone stay empty.
                 case IDeliveryOrder deliveryOrder:
-                    pk_client_email = deliveryOrder?.Email ?? string.Empty;
-                    pk_client_phone = deliveryOrder?.Phone ?? string.Empty;
+                    clientEmail = deliveryOrder?.Email ?? string.Empty;
+                    clientPhone = deliveryOrder?.Phone ?? string.Empty;
                     var name = deliveryOrder.Client?.Name ?? string.Empty;
                     var surname = deliveryOrder.Client?.Surname ?? string.Empty;
                     // Trim removes the separating space when one of the parts is missing, so a
@@ -254,8 +254,8 @@ namespace Resto.Front.Plugin.TalsaVan.Models.TalsaVan
                 { "clientid", clientId },
                 { "orderid", orderById.Number},
                 { "service_name", JsonConvert.SerializeObject(data) },
-                { "client_email", pk_client_email },
-                { "client_phone", pk_client_phone },
+                { "client_email", clientEmail },
+                { "client_phone", clientPhone },
                 { "expiry", expiryDate.ToString("yyyy-MM-dd HH:mm:ss") }
             };
 
@@ -384,7 +384,7 @@ namespace Resto.Front.Plugin.TalsaVan.Models.TalsaVan
         /// Logs an object as indented JSON. Reference loops are skipped and nesting is cut at depth
         /// 3, so large API objects neither loop forever nor flood the log.
         /// </summary>
-        private void PrintRNewtonsoft(object obj)
+        private void LogAsJson(object obj)
         {
             PluginContext.Log.Info(JsonConvert.SerializeObject(
                 obj,

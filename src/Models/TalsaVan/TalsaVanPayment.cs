@@ -435,12 +435,12 @@ namespace Resto.Front.Plugin.TalsaVan.Models.TalsaVan
             if (cartItemPosition >= 0 && cartItemPosition < FiscalCart.Count)
             {
                 var cartItem = FiscalCart[cartItemPosition];
-                decimal to_new_cart_item_amount = 1;
+                decimal newCartItemQuantity = 1;
                 // A line with quantity 1 is left at quantity 0 and sum 0, and its unit moves to
                 // the new last line.
-                decimal to_split_qty = Convert.ToDecimal(cartItem["quantity"]) - to_new_cart_item_amount;
-                cartItem["quantity"] = to_split_qty;
-                cartItem["sum"] = Math.Round(Convert.ToDecimal(cartItem["price"]) * to_split_qty, 2);
+                decimal remainingQuantity = Convert.ToDecimal(cartItem["quantity"]) - newCartItemQuantity;
+                cartItem["quantity"] = remainingQuantity;
+                cartItem["sum"] = Math.Round(Convert.ToDecimal(cartItem["price"]) * remainingQuantity, 2);
                 
                 // The new line is appended at the end, which is why callers correct
                 // FiscalCart.Count - 1 right after splitting.
@@ -448,7 +448,7 @@ namespace Resto.Front.Plugin.TalsaVan.Models.TalsaVan
                 {
                     ["name"] = cartItem["name"],
                     ["price"] = cartItem["price"],
-                    ["quantity"] = to_new_cart_item_amount,
+                    ["quantity"] = newCartItemQuantity,
                     ["sum"] = cartItem["price"],
                     ["tax"] = cartItem["tax"],
                     ["item_type"] = cartItem.ContainsKey("item_type") ? cartItem["item_type"] : "goods"
