@@ -208,15 +208,15 @@ namespace Resto.Front.Plugin.TalsaVan
                             : order.Payments.Sum(x => x.Sum));
                         var qrString = string.Empty;
                         string qrLink = "";
-                        long PKpaymentId = 0;
-                        long PKInvoiceId = 0;
+                        long pkPaymentId = 0;
+                        long pkInvoiceId = 0;
                         string invoiceUrl = "";
                         // The invoice expires one hour after the bill is printed, measured in
                         // local time. Printing the bill again creates a new invoice.
                         JObject result = TalsaVanClient.CreateInvoice(order, orderSum, DateTime.Now.AddHours(1));
                         // The explicit cast throws if "invoice_id" is missing. The surrounding
                         // catch then logs it and no QR is printed.
-                        PKInvoiceId = (long)result["invoice_id"];
+                        pkInvoiceId = (long)result["invoice_id"];
                         invoiceUrl = result["invoice_url"]?.ToString();
                         // A QR request is made only when psType starts with "sbp", ignoring case.
                         // Otherwise the payment id stays 0, the QR fields stay empty and the
@@ -230,7 +230,7 @@ namespace Resto.Front.Plugin.TalsaVan
                             };
                             JObject response = TalsaVanClient.CreateQrCode(invoiceUrl, additionalOptions);
 
-                            PKpaymentId = (long)response["payment_id"];
+                            pkPaymentId = (long)response["payment_id"];
 
                             qrString = response["qr_code"]?.ToString();
                             qrLink = response["qr_link"]?.ToString();
@@ -241,7 +241,7 @@ namespace Resto.Front.Plugin.TalsaVan
                         // history are kept. A new record is created only when the order has no
                         // stored data.
                         if (orderToCheck == null)
-                            orderToCheck = new OrderToCheck(order.Id, order.Number, orderSum, PKpaymentId, qrString, qrLink, PKInvoiceId, invoiceUrl);
+                            orderToCheck = new OrderToCheck(order.Id, order.Number, orderSum, pkPaymentId, qrString, qrLink, pkInvoiceId, invoiceUrl);
                         else
                         {
                             if (orderToCheck.OrderResultSum != orderSum)
@@ -268,10 +268,10 @@ namespace Resto.Front.Plugin.TalsaVan
                                 PluginContext.Log.Info($"For order {orderToCheck.OrderNumber} changed invoice number to {orderToCheck.InvoiceNumber}.");
                             }
                             orderToCheck.OrderId = order.Id;
-                            orderToCheck.PaymentNumber = PKpaymentId;
+                            orderToCheck.PaymentNumber = pkPaymentId;
                             orderToCheck.QrCode = qrString;
                             orderToCheck.QrLink = qrLink;
-                            orderToCheck.PkInvoiceId = PKInvoiceId;
+                            orderToCheck.PkInvoiceId = pkInvoiceId;
                             orderToCheck.PkInvoiceLink = invoiceUrl;
                         }
                         // The data is stored before the bill is built, so a failure while building
